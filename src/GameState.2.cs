@@ -226,7 +226,7 @@ namespace RE2DotNet_CC
                                 LogInfo("GameState: DamageParam/onHitDamage ran but player is still alive; continuing kill sequence");
                             }
 
-                            if (TryDamageCurrentPlayer(999999))
+                            if (TryKillViaPlayerManagerDamage())
                             {
                                 if (IsPlayerDeadNow(hitPointObj, conditionObj))
                                 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using CrowdControlIntegration;
 using REFrameworkNET;
 
 namespace RE2DotNet_CC

@@ -9,6 +9,174 @@ namespace RE2DotNet_CC
 {
     public partial class GameState
     {
+
+        // PLACEHOLDER-BEGIN (each area replaces its members with the real ones beside its code)
+        public bool IsOneHitKO => false;
+        public bool IsInvulnerable => false;
+        public bool IsFOVActive => false;
+        public bool IsEnemySizeActive => false;
+        public bool IsEnemySpeedActive => false;
+        public void ApplyFOV() { }
+        public bool TryRandomizeCostume() => false;
+        public bool UpdateOHKO(float deltaTime, bool isGameReady, out bool isPaused, out bool justResumed) { isPaused = justResumed = false; return false; }
+        public bool UpdateInvincibility(float deltaTime, bool isGameReady, out bool isPaused, out bool justResumed) { isPaused = justResumed = false; return false; }
+        public bool UpdateFOV(float deltaTime, bool isGameReady, out bool isPaused, out bool justResumed) { isPaused = justResumed = false; return false; }
+        public bool UpdateEnemySize(float deltaTime, bool isGameReady, out bool isPaused, out bool justResumed) { isPaused = justResumed = false; return false; }
+        public bool UpdateEnemySpeed(float deltaTime, bool isGameReady, out bool isPaused, out bool justResumed) { isPaused = justResumed = false; return false; }
+        public int GetOHKORequestId() => 0;
+        public string? GetOHKORequestID() => null;
+        public void SetOHKORequestId(int requestId, string? requestID) { }
+        public int GetInvincibilityRequestId() => 0;
+        public string? GetInvincibilityRequestID() => null;
+        public void SetInvincibilityRequestId(int requestId, string? requestID) { }
+        public int GetFOVRequestId() => 0;
+        public string? GetFOVRequestID() => null;
+        public void SetFOVRequestId(int requestId, string? requestID) { }
+        public int GetEnemySizeRequestId() => 0;
+        public string? GetEnemySizeRequestID() => null;
+        public void SetEnemySizeRequestId(int requestId, string? requestID) { }
+        public int GetEnemySpeedRequestId() => 0;
+        public string? GetEnemySpeedRequestID() => null;
+        public void SetEnemySpeedRequestId(int requestId, string? requestID) { }
+        private object? GetPlayerTransform() => null;
+        private object? GetPrimaryCamera() => null;
+        private ManagedObject? GetPostEffectCustomLayer() => null;
+        private IEnumerable<ManagedObject> GetPostEffectFilterParams(ManagedObject layer) => new List<ManagedObject>();
+        private string? GetPostEffectParamName(ManagedObject param) => null;
+        private IEnumerable<UnifiedObject> EnumerateUnifiedList(object? list) => new List<UnifiedObject>();
+        private bool IsPlayerDeadNow(ManagedObject hitPointObj, ManagedObject? conditionObj) => false;
+        private bool TryKillViaDamageParamAndHit(ManagedObject? conditionObj) => false;
+        // PLACEHOLDER-END
+
+        // ==================== STATE ====================
+
+        private object? _playerManager;
+        private object? _mainFlowManager;
+        private object? _currentPlayerCondition;
+        private object? _hitPointController;
+        private float _currentHealth;
+        private float _maxHealth;
+        private bool _isPlayerAlive;
+        private bool _isGameReady;
+        private readonly Random _random = new();
+
+        public bool IsGameReady => _isGameReady;
+        public bool IsPlayerAlive => _isPlayerAlive;
+
+        // Scene lookups and post-effect filters
+        private readonly HashSet<string> _loggedFolderTypeSignatures = new();
+        private string? _lastSceneRootLookupSignature;
+        private string? _lastPostEffectListSignature;
+        private object? _currentPostEffectParam;
+        private string? _currentPostEffectName;
+
+        /// <summary>The accessory ids the accessory effects put on, also used to find worn ones.</summary>
+        private static readonly string[] KnownAccessoryIds =
+        {
+            "Ac0010", "Ac0011", "Ac0012", "Ac0013", "Ac0014", "Ac0015", "Ac0016",
+            "Ac0017", "Ac0018", "Ac0019", "Ac0020", "Ac0021", "Ac0022", "Ac0030", "Ac0032"
+        };
+
+        // Player scale (wide, narrow, giant, tiny)
+        private bool _scaleActive;
+        private bool _isGiant;
+        private float _scaleTimer;
+        private float _targetScale;
+        private float? _originalScale;
+        private float? _originalCameraY;
+        private int _scaleRequestId;
+        private string? _scaleRequestID;
+        private bool _scaleWasPaused;
+        private bool _scalePausedForLadder;
+        private bool _scalePausedForMotion;
+        private object? _cameraTransform;
+        private bool _cameraTransformErrorLogged;
+        private bool _cameraHeightAdjustmentLogged;
+        private float _aimBlend;
+        private float _aimForwardX;
+        private float _aimForwardZ;
+        private float _aimZoomOffset;
+        private bool _cachedAimingResult;
+        private bool _hasCachedAimingResult;
+        private DateTime _lastAimingCheck;
+        private bool _lastLoggedAimingState;
+
+        public bool IsScaleActive => _scaleActive;
+        public bool IsGiant => _isGiant;
+
+        // Player speed (fast, slow, hyper)
+        private bool _speedActive;
+        private bool _isFast;
+        private float _speedTimer;
+        private float _targetSpeed;
+        private float? _originalSpeed;
+        private int _speedRequestId;
+        private string? _speedRequestID;
+        private bool _speedWasPaused;
+        private bool _wasReloading;
+        private bool _motionPauseActive;
+        private string? _lastMotionNodeSignature;
+        private string? _lastMotionSource;
+
+        /// <summary>Motion nodes (grabbed, hit, dying) during which the speed effect holds normal speed.</summary>
+        private readonly HashSet<string> MotionPauseNodes = new() { "Grapple", "Damage", "Dead" };
+
+        public bool IsSpeedActive => _speedActive;
+
+        private static bool IsLoggingEnabled => Logger.IsEnabled;
+
+        /// <summary>
+        /// Refreshes the managers, the player's condition and health, the motion state and whether
+        /// the game is ready, in that order.
+        /// </summary>
+        public void Update()
+        {
+            UpdatePlayerManager();
+            UpdateMainFlowManager();
+            UpdateHealth();
+            UpdateGameReady();
+            UpdateMotionState();
+        }
+
+        private void UpdatePlayerManager()
+        {
+            _playerManager = API.GetManagedSingleton("app.ropeway.PlayerManager");
+        }
+
+        private void UpdateMainFlowManager()
+        {
+            _mainFlowManager = API.GetManagedSingleton("app.ropeway.gamemastering.MainFlowManager");
+        }
+
+        /// <summary>
+        /// The character's name from the current player's id (pl0000 is Leon), and that id; "Unknown"
+        /// and an empty id when there is no player.
+        /// </summary>
+        public string GetPlayerCharacterNameWithId(out string bodyId)
+        {
+            bodyId = "";
+            try
+            {
+                var player = API.GetManagedSingleton("app.ropeway.PlayerManager")?.Call("get_CurrentPlayer") as ManagedObject;
+                bodyId = player?.Call("get_Name") as string ?? "";
+                return MapPlayerIdToCharacterName(bodyId) ?? "Unknown";
+            }
+            catch (Exception)
+            {
+                return "Unknown";
+            }
+        }
+
+        private bool IsLeon() => GetPlayerCharacterNameWithId(out _) == "Leon";
+
+        private bool IsClaire() => GetPlayerCharacterNameWithId(out _) == "Claire";
+
+        private static void LogInfo(string message) => Logger.LogInfo(message);
+
+        private static void LogWarning(string message) => Logger.LogInfo($"Warning: {message}");
+
+        private static void LogError(string message) => Logger.LogError(message);
+
         /// <summary>
         /// Helper to get GameObjects from the scene root.
         /// </summary>

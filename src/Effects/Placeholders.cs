@@ -1,0 +1,70 @@
+using System.Threading.Tasks;
+
+namespace RE2DotNet_CC.Effects;
+// PLACEHOLDER effect classes: each area moves its classes out into their own files.
+public class HealEffect : EffectBase { public override string Code => "heal"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class HurtEffect : EffectBase { public override string Code => "hurt"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class KillEffect : EffectBase { public override string Code => "kill"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class OneHPEffect : EffectBase { public override string Code => "onehp"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class OHKOEffect : EffectBase { public override string Code => "ohko"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class FullHealEffect : EffectBase { public override string Code => "fullheal"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class InvincibilityEffect : EffectBase { public override string Code => "invul"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class PoisonEffect : EffectBase { public override string Code => "poison"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class CurePoisonEffect : EffectBase { public override string Code => "curepoison"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class HealStatusEffect : EffectBase { public override string Code => "healstatus"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class BurnEffect : EffectBase { public override string Code => "burn"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class CureBurnEffect : EffectBase { public override string Code => "cureburn"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class WideCameraEffect : EffectBase { public override string Code => "wide"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class NarrowCameraEffect : EffectBase { public override string Code => "narrow"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class GiantPlayerEffect : EffectBase { public override string Code => "giant"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class TinyPlayerEffect : EffectBase { public override string Code => "tiny"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class FastSpeedEffect : EffectBase { public override string Code => "fast"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class SlowSpeedEffect : EffectBase { public override string Code => "slow"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class HyperSpeedEffect : EffectBase { public override string Code => "hyper"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class EnemyDamageEffect : EffectBase { public override string Code => "enemydamage"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class EnemyHealEffect : EffectBase { public override string Code => "enemyheal"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class EnemyOneHPEffect : EffectBase { public override string Code => "enemyonehp"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class EnemyFullHealEffect : EffectBase { public override string Code => "enemyfullheal"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class EnemyGiantEffect : EffectBase { public override string Code => "enemygiant"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class EnemyTinyEffect : EffectBase { public override string Code => "enemytiny"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class EnemyFastSpeedEffect : EffectBase { public override string Code => "enemyfast"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class EnemySlowSpeedEffect : EffectBase { public override string Code => "enemyslow"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class EmptyAmmoEffect : EffectBase { public override string Code => "emptyweap"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class FillAmmoEffect : EffectBase { public override string Code => "fillweap"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class UnequipWeaponEffect : EffectBase { public override string Code => "unequipweap"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class TakeAmmoEffect : EffectBase { public override string Code => "takeammo"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class TakeWeaponEffect : EffectBase { public override string Code => "takeweap"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class TakeHealingEffect : EffectBase { public override string Code => "takeheal"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class UpgradeHealingItemsEffect : EffectBase { public override string Code => "upgradeheal"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class DowngradeHealingItemsEffect : EffectBase { public override string Code => "downgradeheal"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class GiveWeapMatildaEffect : EffectBase { public override string Code => "giveweap_matilda"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class GiveWeapM19Effect : EffectBase { public override string Code => "giveweap_m19"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class GiveWeapJmbEffect : EffectBase { public override string Code => "giveweap_jmb"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class GiveWeapQuickEffect : EffectBase { public override string Code => "giveweap_quick"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class GiveWeapMupEffect : EffectBase { public override string Code => "giveweap_mup"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class GiveWeapBroomEffect : EffectBase { public override string Code => "giveweap_broom"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class GiveWeapSls60Effect : EffectBase { public override string Code => "giveweap_sls60"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class GiveWeapW870Effect : EffectBase { public override string Code => "giveweap_w870"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class GiveWeapMq11Effect : EffectBase { public override string Code => "giveweap_mq11"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class GiveWeapLe5Effect : EffectBase { public override string Code => "giveweap_le5"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class GiveWeapLightningEffect : EffectBase { public override string Code => "giveweap_lightning"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class GiveWeapEmfEffect : EffectBase { public override string Code => "giveweap_emf"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class GiveWeapGm79Effect : EffectBase { public override string Code => "giveweap_gm79"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class GiveWeapFlameEffect : EffectBase { public override string Code => "giveweap_flame"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class GiveWeapSparkEffect : EffectBase { public override string Code => "giveweap_spark"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class GiveWeapAtm4Effect : EffectBase { public override string Code => "giveweap_atm4"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class GiveWeapKnifeEffect : EffectBase { public override string Code => "giveweap_knife"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class GiveWeapAntitankEffect : EffectBase { public override string Code => "giveweap_antitank"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class GiveWeapGrenageEffect : EffectBase { public override string Code => "giveweap_grenage"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class GiveWeapFlashEffect : EffectBase { public override string Code => "giveweap_flash"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class GiveHealHerbgEffect : EffectBase { public override string Code => "giveheal_herbg"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class GiveHealHerbbEffect : EffectBase { public override string Code => "giveheal_herbb"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class GiveHealHerbrEffect : EffectBase { public override string Code => "giveheal_herbr"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class GiveHealHerbggEffect : EffectBase { public override string Code => "giveheal_herbgg"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class GiveHealHerbgbEffect : EffectBase { public override string Code => "giveheal_herbgb"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class GiveHealHerbgrEffect : EffectBase { public override string Code => "giveheal_herbgr"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class GiveHealSprayEffect : EffectBase { public override string Code => "giveheal_spray"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class GiveHealHerbgrbEffect : EffectBase { public override string Code => "giveheal_herbgrb"; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class AccessoryEffect : EffectBase { private readonly string _code; public AccessoryEffect(string code, string accessoryId) { _code = code; } public override string Code => _code; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class GiveAmmoEffect : EffectBase { private readonly string _code; public GiveAmmoEffect(string code) { _code = code; } public override string Code => _code; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
+public class SpawnEnemyEffect : EffectBase { private readonly string _code; public SpawnEnemyEffect(string code) { _code = code; } public override string Code => _code; protected override Task<int> OnExecute(GameState g, CCRequest r) => Task.FromResult((int)CCResponseStatus.Retry); }
