@@ -110,6 +110,40 @@ namespace RE2DotNet_CC
         }
 
         /// <summary>
+        /// Reads one flag of the player's condition, such as "IsPoison" or "IsBurning". A flag
+        /// that cannot be read counts as not set.
+        /// </summary>
+        public bool GetPlayerStatus(string status)
+        {
+            var value = (_currentPlayerCondition as ManagedObject)?.Call("get_" + status);
+            return value != null && Convert.ToBoolean(value);
+        }
+
+        /// <summary>
+        /// Sets one flag of the player's condition. True means the setter was called.
+        /// </summary>
+        public bool SetPlayerStatus(string status, bool value)
+        {
+            if (_currentPlayerCondition is not ManagedObject conditionObj)
+                return false;
+
+            try
+            {
+                if (((UnifiedObject)conditionObj).GetTypeDefinition()?.FindMethod("set_" + status) == null)
+                    return false;
+
+                ((UnifiedObject)conditionObj).Call("set_" + status, value);
+                LogInfo($"GameState: Player {status} set to {value}");
+                return true;
+            }
+            catch (Exception ex)
+            {
+                LogError($"GameState: Setting {status} failed - {ex.Message}");
+                return false;
+            }
+        }
+
+        /// <summary>
         /// Sets the player's health, clamped into the valid range. Zero runs the kill sequence.
         /// Returns true only when the change was applied (or, for zero, when death is confirmed),
         /// and keeps _currentHealth and _isPlayerAlive in step with the result.
@@ -241,9 +275,7 @@ namespace RE2DotNet_CC
                             // Set HP bar to 1 first
                             hitPointObj.Call("set_CurrentHitPoint", 1);
                             
-                            // The kill passes a large positive amount to addDamage. The
-                            // health-decrease branch further down passes the negated difference to
-                            // the same method.
+                            // The kill passes a large positive amount to addDamage.
                             int damageAmount = 999999;
                             LogInfo($"GameState: Using addDamage({damageAmount}) to kill player (current HP: {currentHp})");
                             hitPointObj.Call("addDamage", damageAmount);
@@ -363,8 +395,8 @@ namespace RE2DotNet_CC
                 {
                     // Decreasing health - use addDamage method
                     int damageAmount = (int)(_currentHealth - hitPoint);
-                    // The difference is truncated here too, and the negated value is passed. From
-                    // 300.0 to 150.5, addDamage receives -149.
+                    // The difference is truncated here too. From 300.0 to 150.5, addDamage
+                    // receives 149.
                     try
                     {
                         // Check if invincibility is active and disable it
@@ -390,8 +422,8 @@ namespace RE2DotNet_CC
                             LogInfo($"GameState: Could not check/disable invincibility flags for damage - {ex.Message}");
                         }
                         
-                        LogInfo($"GameState: Using addDamage({-damageAmount}) to damage player");
-                        ((UnifiedObject)(ManagedObject)_hitPointController).Call("addDamage", -damageAmount);
+                        LogInfo($"GameState: Using addDamage({damageAmount}) to damage player");
+                        ((UnifiedObject)(ManagedObject)_hitPointController).Call("addDamage", damageAmount);
                         
                         // Verify the health was set correctly
                         var currentHitPointVal = ((UnifiedObject)(ManagedObject)_hitPointController).Call("get_CurrentHitPoint");
@@ -676,6 +708,35 @@ namespace RE2DotNet_CC
             }
         }
 
+        /// <summary>
+        /// Hands the condition's onHitDamage a new DamageParam carrying a lethal amount. True means
+        /// the call was made, not that the player died.
+        /// </summary>
+        private bool TryKillViaDamageParamAndHit(ManagedObject? conditionObj)
+        {
+            if (conditionObj == null)
+                return false;
+
+            try
+            {
+                if (((UnifiedObject)conditionObj).GetTypeDefinition()?.FindMethod("onHitDamage") == null)
+                    return false;
+
+                var damageParam = TDB.Get()?.FindType("app.ropeway.DamageParam")?.CreateInstance(0);
+                if (damageParam == null)
+                    return false;
+
+                ((UnifiedObject)damageParam).Call("set_Damage", 999999);
+                ((UnifiedObject)conditionObj).Call("onHitDamage", damageParam);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                LogInfo($"GameState: DamageParam/onHitDamage kill failed - {ex.Message}");
+                return false;
+            }
+        }
+
         private bool TryKillViaPlayerManagerDamage()
         {
             try
@@ -898,6 +959,26 @@ namespace RE2DotNet_CC
         }
 
         /// <summary>
+        /// Dead when the hit-point controller says so, or else when the condition (which may be
+        /// null) reports IsDead. A failed read counts as alive.
+        /// </summary>
+        private bool IsPlayerDeadNow(ManagedObject hitPointObj, ManagedObject? conditionObj)
+        {
+            try
+            {
+                if (IsHitPointDead(hitPointObj))
+                    return true;
+
+                var conditionDead = conditionObj != null ? ((UnifiedObject)conditionObj).Call("get_IsDead") : null;
+                return conditionDead != null && Convert.ToBoolean(conditionDead);
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
         /// checkDead and dead are each called only if the type defines them. Any exception yields
         /// false.
         /// </summary>
@@ -917,6 +998,151 @@ namespace RE2DotNet_CC
             catch
             {
                 return false;
+            }
+        }
+
+        /// <summary>
+        /// Starts one-hit KO: the player's hit points stay at 1 for the duration, and the hit
+        /// points from before come back at the end if the player is still alive. A second one
+        /// while one runs is refused.
+        /// </summary>
+        public bool StartOHKO(int durationMs)
+        {
+            if (_ohkoTimer.Active || _hitPointController is not ManagedObject hitPoint)
+                return false;
+
+            var currentHitPoint = hitPoint.Call("get_CurrentHitPoint");
+            if (currentHitPoint == null)
+                return false;
+
+            _ohkoOriginalHitPoint = Convert.ToInt32(currentHitPoint);
+            _ohkoTimer.Start(durationMs);
+            ApplyOHKO(hitPoint);
+            LogInfo($"GameState: OHKO started - Original HP: {_ohkoOriginalHitPoint}, Duration: {durationMs}ms");
+            return true;
+        }
+
+        /// <summary>
+        /// Called every motion frame while one-hit KO runs: holds the hit points at 1, and on the
+        /// frame the time is up puts the old hit points back and returns false.
+        /// </summary>
+        public bool UpdateOHKO(float deltaTime, bool isGameReady, out bool isPaused, out bool justResumed)
+        {
+            var stillActive = _ohkoTimer.Tick(deltaTime, isGameReady, out isPaused, out justResumed);
+            if (_hitPointController is not ManagedObject hitPoint)
+                return stillActive;
+
+            if (stillActive)
+            {
+                ApplyOHKO(hitPoint);
+            }
+            else if (Convert.ToInt32(hitPoint.Call("get_CurrentHitPoint")) > 0)
+            {
+                // A player the one hit killed stays dead.
+                hitPoint.Call("set_CurrentHitPoint", _ohkoOriginalHitPoint);
+                LogInfo($"GameState: OHKO ended, HP restored to {_ohkoOriginalHitPoint}");
+            }
+            return stillActive;
+        }
+
+        private static void ApplyOHKO(ManagedObject hitPoint)
+        {
+            if (Convert.ToInt32(hitPoint.Call("get_CurrentHitPoint")) > 1)
+                hitPoint.Call("set_CurrentHitPoint", 1);
+        }
+
+        public int GetOHKORequestId() => _ohkoTimer.RequestId;
+
+        public string? GetOHKORequestID() => _ohkoTimer.RequestID;
+
+        public void SetOHKORequestId(int requestId, string? requestID) => _ohkoTimer.SetRequest(requestId, requestID);
+
+        /// <summary>
+        /// Starts invulnerability: the hit-point controller's Invincible and NoDamage flags are set
+        /// for the duration and their old values come back at the end. A second one while one runs
+        /// is refused.
+        /// </summary>
+        public bool StartInvincibility(int durationMs)
+        {
+            if (_invulTimer.Active || _hitPointController is not ManagedObject hitPoint)
+                return false;
+
+            _originalInvincible = Convert.ToBoolean(hitPoint.Call("get_Invincible"));
+            _originalNoDamage = Convert.ToBoolean(hitPoint.Call("get_NoDamage"));
+            _invulTimer.Start(durationMs);
+            SetInvincibilityFlags(hitPoint, true, true);
+            LogInfo($"GameState: Invincibility started - Duration: {durationMs}ms");
+            return true;
+        }
+
+        /// <summary>
+        /// Called every motion frame while invulnerability runs: keeps both flags set, and on the
+        /// frame the time is up puts their old values back and returns false.
+        /// </summary>
+        public bool UpdateInvincibility(float deltaTime, bool isGameReady, out bool isPaused, out bool justResumed)
+        {
+            var stillActive = _invulTimer.Tick(deltaTime, isGameReady, out isPaused, out justResumed);
+            if (_hitPointController is ManagedObject hitPoint)
+            {
+                if (stillActive)
+                    SetInvincibilityFlags(hitPoint, true, true);
+                else
+                    SetInvincibilityFlags(hitPoint, _originalInvincible, _originalNoDamage);
+            }
+            return stillActive;
+        }
+
+        private static void SetInvincibilityFlags(ManagedObject hitPoint, bool invincible, bool noDamage)
+        {
+            hitPoint.Call("set_Invincible", invincible);
+            hitPoint.Call("set_NoDamage", noDamage);
+        }
+
+        public int GetInvincibilityRequestId() => _invulTimer.RequestId;
+
+        public string? GetInvincibilityRequestID() => _invulTimer.RequestID;
+
+        public void SetInvincibilityRequestId(int requestId, string? requestID) => _invulTimer.SetRequest(requestId, requestID);
+
+        /// <summary>
+        /// The countdown of one timed effect (one-hit KO, invulnerability, field of view) and the
+        /// Crowd Control request that owns it. Time passes only on ready frames. Tick reports the
+        /// pause on every not-ready frame and the resume on the first ready frame after one.
+        /// </summary>
+        private sealed class EffectTimer
+        {
+            private float _remaining;
+            private bool _paused;
+
+            public bool Active { get; private set; }
+            public int RequestId { get; private set; }
+            public string? RequestID { get; private set; }
+
+            public void Start(int durationMs)
+            {
+                _remaining = durationMs / 1000f;
+                _paused = false;
+                Active = true;
+            }
+
+            public void SetRequest(int requestId, string? requestID)
+            {
+                RequestId = requestId;
+                RequestID = requestID;
+            }
+
+            /// <summary>True while time is left; false on the frame it runs out.</summary>
+            public bool Tick(float deltaTime, bool isGameReady, out bool isPaused, out bool justResumed)
+            {
+                isPaused = !isGameReady;
+                justResumed = isGameReady && _paused;
+                _paused = isPaused;
+                if (isPaused)
+                    return true;
+
+                _remaining -= deltaTime;
+                Active = _remaining > 0;
+                return Active;
             }
         }
     }

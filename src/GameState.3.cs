@@ -520,6 +520,15 @@ namespace RE2DotNet_CC
         }
         
         /// <summary>
+        /// The current player's root Transform, or null when there is no player.
+        /// </summary>
+        private object? GetPlayerTransform()
+        {
+            var player = API.GetManagedSingleton("app.ropeway.PlayerManager")?.Call("get_CurrentPlayer") as ManagedObject;
+            return player?.Call("get_Transform");
+        }
+
+        /// <summary>
         /// Updates scale effect (call from a timer or update loop)
         /// </summary>
         /// <param name="deltaTime">Time since last update in seconds</param>
@@ -676,8 +685,7 @@ namespace RE2DotNet_CC
                 // in the form the stale-state check at the top treats as already clean.
                 _scaleTimer = -1f;
                 _scaleActive = false;
-                _scaleRequestId = 0;
-                _scaleRequestID = null;
+                // The request ids stay: the caller sends Stopped with them, then clears them.
                 _scaleWasPaused = false;
                 _targetScale = 1f;
                 _isGiant = false;
@@ -713,8 +721,7 @@ namespace RE2DotNet_CC
                 _originalScale = null;
                 _scaleTimer = -1f;
                 _scaleActive = false;
-                _scaleRequestId = 0;
-                _scaleRequestID = null;
+                // The request ids stay: the caller sends Stopped with them, then clears them.
                 _scaleWasPaused = false;
                 _targetScale = 1f;
                 _isGiant = false; // Clear giant mode flag

@@ -524,6 +524,67 @@ namespace RE2DotNet_CC
         }
 
         /// <summary>
+        /// The camera the player sees through: the camera manager's current camera, else its main
+        /// one.
+        /// </summary>
+        private object? GetPrimaryCamera()
+        {
+            var cameraManager = API.GetManagedSingleton("app.ropeway.CameraManager");
+            return cameraManager?.Call("get_CurrentCamera") ?? cameraManager?.Call("get_MainCamera");
+        }
+
+        /// <summary>
+        /// Starts a field-of-view effect: the camera's field of view times the factor (above 1
+        /// wider, below 1 narrower) for the duration, and the old one back at the end. A second
+        /// one while one runs is refused.
+        /// </summary>
+        public bool StartFOV(float factor, int durationMs)
+        {
+            if (_fovTimer.Active || GetPrimaryCamera() is not ManagedObject camera)
+                return false;
+
+            var fov = camera.Call("get_FOV");
+            if (fov == null)
+                return false;
+
+            _originalFOV = Convert.ToSingle(fov);
+            _targetFOV = _originalFOV * factor;
+            _fovTimer.Start(durationMs);
+            ApplyFOV();
+            LogInfo($"GameState: FOV effect started - Original: {_originalFOV}, Target: {_targetFOV}, Duration: {durationMs}ms");
+            return true;
+        }
+
+        /// <summary>
+        /// Sets the target field of view; called every render frame while the effect runs, since
+        /// the game's camera may set its own.
+        /// </summary>
+        public void ApplyFOV()
+        {
+            (GetPrimaryCamera() as ManagedObject)?.Call("set_FOV", _targetFOV);
+        }
+
+        /// <summary>
+        /// Called every motion frame while the effect runs; on the frame the time is up it puts
+        /// the old field of view back and returns false.
+        /// </summary>
+        public bool UpdateFOV(float deltaTime, bool isGameReady, out bool isPaused, out bool justResumed)
+        {
+            if (_fovTimer.Tick(deltaTime, isGameReady, out isPaused, out justResumed))
+                return true;
+
+            (GetPrimaryCamera() as ManagedObject)?.Call("set_FOV", _originalFOV);
+            LogInfo($"GameState: FOV effect ended, restored to {_originalFOV}");
+            return false;
+        }
+
+        public int GetFOVRequestId() => _fovTimer.RequestId;
+
+        public string? GetFOVRequestID() => _fovTimer.RequestID;
+
+        public void SetFOVRequestId(int requestId, string? requestID) => _fovTimer.SetRequest(requestId, requestID);
+
+        /// <summary>
         /// Restore original camera Y position
         /// </summary>
         private void RestoreCameraHeight()

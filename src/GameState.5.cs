@@ -90,8 +90,7 @@ namespace RE2DotNet_CC
                 _originalSpeed = null;
                 _speedTimer = -1.0f;
                 _speedActive = false;
-                _speedRequestId = 0;
-                _speedRequestID = null;
+                // The request ids stay: the caller sends Stopped with them, then clears them.
                 _speedWasPaused = false;
                 return false; // Expired
             }

@@ -673,6 +673,46 @@ namespace RE2DotNet_CC
                 return false;
             }
         }
+
+        /// <summary>
+        /// Empty the equipped weapon's loaded rounds (its main slot's count).
+        /// </summary>
+        public bool TryEmptyEquippedWeaponAmmo()
+        {
+            var mainSlot = GetInventory()?.Call("get_MainSlot") as ManagedObject;
+            if (mainSlot == null)
+                return false;
+
+            mainSlot.Call("set_Number", 0);
+            return true;
+        }
+
+        /// <summary>
+        /// Fill the equipped weapon's loaded rounds up to its slot's maximum.
+        /// </summary>
+        public bool TryFillEquippedWeaponAmmo()
+        {
+            var mainSlot = GetInventory()?.Call("get_MainSlot") as ManagedObject;
+            var maxNumber = mainSlot?.Call("get_MaxNumber");
+            if (mainSlot == null || maxNumber == null)
+                return false;
+
+            mainSlot.Call("set_Number", Convert.ToInt32(maxNumber));
+            return true;
+        }
+
+        /// <summary>
+        /// Unequip the equipped weapon; it stays in the inventory.
+        /// </summary>
+        public bool TryUnequipWeapon()
+        {
+            var inv = GetInventory();
+            if (inv == null)
+                return false;
+
+            inv.Call("set_MainSlot", new object[] { null! });
+            return true;
+        }
         
         /// <summary>
         /// Downgrade all healing items to green herbs.
@@ -1082,6 +1122,253 @@ namespace RE2DotNet_CC
                 LogError($"GameState: Error setting enemies to 1 HP - {ex.Message}");
                 return false;
             }
+        }
+
+        /// <summary>
+        /// Restore every active enemy below its default HP to full.
+        /// </summary>
+        public bool FullHealAllEnemies()
+        {
+            try
+            {
+                var activeEnemyList = GetAllActiveEnemies();
+                if (activeEnemyList == null)
+                    return false;
+
+                bool anyHealed = false;
+
+                foreach (var enemyObj in activeEnemyList)
+                {
+                    try
+                    {
+                        var hitPoint = (enemyObj as ManagedObject)?.GetField("<HitPoint>k__BackingField") as ManagedObject;
+                        if (hitPoint == null)
+                            continue;
+
+                        var currentHPObj = hitPoint.Call("get_CurrentHitPoint");
+                        var defaultHPObj = hitPoint.Call("get_DefaultHitPoint");
+                        if (currentHPObj == null || defaultHPObj == null)
+                            continue;
+
+                        // An enemy already at its default HP is no change, so it doesn't count.
+                        if (TryAdjustEnemyHitPoint(hitPoint, Convert.ToSingle(currentHPObj), Convert.ToSingle(defaultHPObj)))
+                        {
+                            anyHealed = true;
+                        }
+                    }
+                    catch
+                    {
+                    }
+                }
+
+                return anyHealed;
+            }
+            catch (Exception ex)
+            {
+                LogError($"GameState: Error fully healing enemies - {ex.Message}");
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Spawn one enemy of a kind (em0000, ...) through the EnemyManager at a random point 2 to 5
+        /// metres from the player. Returns its GameObject, and where it was put, or null.
+        /// </summary>
+        public object? SpawnEnemy(string enemyName, out float x, out float y, out float z)
+        {
+            x = y = z = 0f;
+            try
+            {
+                var player = API.GetManagedSingleton("app.ropeway.PlayerManager")?.Call("get_CurrentPlayer") as ManagedObject;
+                var position = (player?.Call("get_Transform") as ManagedObject)?.Call("get_Position") as REFrameworkNET.ValueType;
+                if (position == null)
+                    return null;
+
+                double angle = _random.NextDouble() * 2 * Math.PI;
+                float distance = 2f + (float)_random.NextDouble() * 3f;
+                x = Convert.ToSingle(position.Call("get_Item", 0)) + distance * (float)Math.Cos(angle);
+                y = Convert.ToSingle(position.Call("get_Item", 1));
+                z = Convert.ToSingle(position.Call("get_Item", 2)) + distance * (float)Math.Sin(angle);
+
+                via.vec3 spawnPosition = REFrameworkNET.ValueType.New<via.vec3>();
+                spawnPosition.x = x;
+                spawnPosition.y = y;
+                spawnPosition.z = z;
+                var gameObject = API.GetManagedSingleton("app.ropeway.EnemyManager")?.Call("spawnEnemy", enemyName, spawnPosition);
+                LogInfo($"GameState: Spawned {enemyName} at ({x:0.##}, {y:0.##}, {z:0.##}): {gameObject != null}");
+                return gameObject;
+            }
+            catch (Exception ex)
+            {
+                LogError($"GameState: Error spawning enemy {enemyName} - {ex.Message}");
+                return null;
+            }
+        }
+
+        // ==================== ENEMY SIZE AND SPEED ====================
+
+        public bool IsEnemySizeActive => _enemySizeActive;
+        public bool IsEnemySpeedActive => _enemySpeedActive;
+
+        /// <summary>
+        /// Scale every active enemy by scaleFactor for durationMs, keeping each one's own scale to
+        /// put back at the end. Refused while it runs or when no enemy is active.
+        /// </summary>
+        public bool StartEnemySize(float scaleFactor, long durationMs)
+        {
+            if (_enemySizeActive)
+                return false;
+
+            var activeEnemyList = GetAllActiveEnemies();
+            if (activeEnemyList == null)
+                return false;
+
+            foreach (var enemyObj in activeEnemyList)
+            {
+                var gameObject = (enemyObj as ManagedObject)?.Call("get_GameObject") as ManagedObject;
+                var transform = gameObject?.Call("get_Transform") as ManagedObject;
+                if (transform?.Call("get_LocalScale") is not REFrameworkNET.ValueType scale)
+                    continue;
+
+                var original = (Convert.ToSingle(scale.Call("get_Item", 0)), Convert.ToSingle(scale.Call("get_Item", 1)), Convert.ToSingle(scale.Call("get_Item", 2)));
+                _enemyOriginalScales[transform] = original;
+                SetEnemyScale(transform, original.Item1 * scaleFactor, original.Item2 * scaleFactor, original.Item3 * scaleFactor);
+            }
+
+            if (_enemyOriginalScales.Count == 0)
+                return false;
+
+            _enemySizeTimer = durationMs / 1000f;
+            _enemySizeActive = true;
+            LogInfo($"GameState: Enemy size x{scaleFactor} for {_enemySizeTimer}s on {_enemyOriginalScales.Count} enemies");
+            return true;
+        }
+
+        /// <summary>
+        /// Multiply every active enemy's motion speed by speedFactor for durationMs, keeping each
+        /// one's own speed to put back at the end. Refused while it runs or when no enemy is active.
+        /// </summary>
+        public bool StartEnemySpeed(float speedFactor, long durationMs)
+        {
+            if (_enemySpeedActive)
+                return false;
+
+            var activeEnemyList = GetAllActiveEnemies();
+            if (activeEnemyList == null)
+                return false;
+
+            foreach (var enemyObj in activeEnemyList)
+            {
+                var motion = (enemyObj as ManagedObject)?.GetField("<Motion>k__BackingField") as ManagedObject;
+                var speedObj = motion?.Call("get_SecondaryPlaySpeed");
+                if (motion == null || speedObj == null)
+                    continue;
+
+                float original = Convert.ToSingle(speedObj);
+                _enemyOriginalSpeeds[motion] = original;
+                motion.Call("set_SecondaryPlaySpeed", original * speedFactor);
+            }
+
+            if (_enemyOriginalSpeeds.Count == 0)
+                return false;
+
+            _enemySpeedTimer = durationMs / 1000f;
+            _enemySpeedActive = true;
+            LogInfo($"GameState: Enemy speed x{speedFactor} for {_enemySpeedTimer}s on {_enemyOriginalSpeeds.Count} enemies");
+            return true;
+        }
+
+        /// <summary>
+        /// Returns true while the effect runs. At the end the enemies get their own scale back; the
+        /// request ids are left for OnUpdateMotion, which sends Stopped with them and clears them.
+        /// </summary>
+        public bool UpdateEnemySize(float deltaTime, bool isGameReady, out bool isPaused, out bool justResumed)
+        {
+            if (TickEnemyEffect(ref _enemySizeTimer, ref _enemySizeWasPaused, deltaTime, isGameReady, out isPaused, out justResumed))
+                return true;
+
+            foreach (var (transform, scale) in _enemyOriginalScales)
+            {
+                SetEnemyScale(transform, scale.X, scale.Y, scale.Z);
+            }
+            _enemyOriginalScales.Clear();
+            _enemySizeActive = false;
+            LogInfo("GameState: Enemy size effect ended, sizes restored");
+            return false;
+        }
+
+        /// <summary>
+        /// Same as UpdateEnemySize, for the enemies' motion speed.
+        /// </summary>
+        public bool UpdateEnemySpeed(float deltaTime, bool isGameReady, out bool isPaused, out bool justResumed)
+        {
+            if (TickEnemyEffect(ref _enemySpeedTimer, ref _enemySpeedWasPaused, deltaTime, isGameReady, out isPaused, out justResumed))
+                return true;
+
+            foreach (var (motion, speed) in _enemyOriginalSpeeds)
+            {
+                motion.Call("set_SecondaryPlaySpeed", speed);
+            }
+            _enemyOriginalSpeeds.Clear();
+            _enemySpeedActive = false;
+            LogInfo("GameState: Enemy speed effect ended, speeds restored");
+            return false;
+        }
+
+        /// <summary>
+        /// Counts an enemy effect's time down on ready frames only. OnUpdateMotion sends Paused or
+        /// Resumed on every frame that sets isPaused or justResumed, so each is set only on the
+        /// frame the pause begins or ends. Returns false once the time has run out.
+        /// </summary>
+        private static bool TickEnemyEffect(ref float timer, ref bool wasPaused, float deltaTime, bool isGameReady, out bool isPaused, out bool justResumed)
+        {
+            isPaused = !isGameReady && !wasPaused;
+            justResumed = isGameReady && wasPaused;
+            wasPaused = !isGameReady;
+            if (isGameReady)
+                timer -= deltaTime;
+            return timer > 0f;
+        }
+
+        private static void SetEnemyScale(ManagedObject transform, float x, float y, float z)
+        {
+            via.vec3 scale = REFrameworkNET.ValueType.New<via.vec3>();
+            scale.x = x;
+            scale.y = y;
+            scale.z = z;
+            transform.Call("set_LocalScale", scale);
+        }
+
+        public int GetEnemySizeRequestId()
+        {
+            return _enemySizeRequestId;
+        }
+
+        public string? GetEnemySizeRequestID()
+        {
+            return _enemySizeRequestID;
+        }
+
+        public void SetEnemySizeRequestId(int requestId, string? requestID)
+        {
+            _enemySizeRequestId = requestId;
+            _enemySizeRequestID = requestID;
+        }
+
+        public int GetEnemySpeedRequestId()
+        {
+            return _enemySpeedRequestId;
+        }
+
+        public string? GetEnemySpeedRequestID()
+        {
+            return _enemySpeedRequestID;
+        }
+
+        public void SetEnemySpeedRequestId(int requestId, string? requestID)
+        {
+            _enemySpeedRequestId = requestId;
+            _enemySpeedRequestID = requestID;
         }
     }
 }

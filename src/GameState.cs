@@ -11,41 +11,6 @@ namespace RE2DotNet_CC
     {
 
         // PLACEHOLDER-BEGIN (each area replaces its members with the real ones beside its code)
-        public bool IsOneHitKO => false;
-        public bool IsInvulnerable => false;
-        public bool IsFOVActive => false;
-        public bool IsEnemySizeActive => false;
-        public bool IsEnemySpeedActive => false;
-        public void ApplyFOV() { }
-        public bool TryRandomizeCostume() => false;
-        public bool UpdateOHKO(float deltaTime, bool isGameReady, out bool isPaused, out bool justResumed) { isPaused = justResumed = false; return false; }
-        public bool UpdateInvincibility(float deltaTime, bool isGameReady, out bool isPaused, out bool justResumed) { isPaused = justResumed = false; return false; }
-        public bool UpdateFOV(float deltaTime, bool isGameReady, out bool isPaused, out bool justResumed) { isPaused = justResumed = false; return false; }
-        public bool UpdateEnemySize(float deltaTime, bool isGameReady, out bool isPaused, out bool justResumed) { isPaused = justResumed = false; return false; }
-        public bool UpdateEnemySpeed(float deltaTime, bool isGameReady, out bool isPaused, out bool justResumed) { isPaused = justResumed = false; return false; }
-        public int GetOHKORequestId() => 0;
-        public string? GetOHKORequestID() => null;
-        public void SetOHKORequestId(int requestId, string? requestID) { }
-        public int GetInvincibilityRequestId() => 0;
-        public string? GetInvincibilityRequestID() => null;
-        public void SetInvincibilityRequestId(int requestId, string? requestID) { }
-        public int GetFOVRequestId() => 0;
-        public string? GetFOVRequestID() => null;
-        public void SetFOVRequestId(int requestId, string? requestID) { }
-        public int GetEnemySizeRequestId() => 0;
-        public string? GetEnemySizeRequestID() => null;
-        public void SetEnemySizeRequestId(int requestId, string? requestID) { }
-        public int GetEnemySpeedRequestId() => 0;
-        public string? GetEnemySpeedRequestID() => null;
-        public void SetEnemySpeedRequestId(int requestId, string? requestID) { }
-        private object? GetPlayerTransform() => null;
-        private object? GetPrimaryCamera() => null;
-        private ManagedObject? GetPostEffectCustomLayer() => null;
-        private IEnumerable<ManagedObject> GetPostEffectFilterParams(ManagedObject layer) => new List<ManagedObject>();
-        private string? GetPostEffectParamName(ManagedObject param) => null;
-        private IEnumerable<UnifiedObject> EnumerateUnifiedList(object? list) => new List<UnifiedObject>();
-        private bool IsPlayerDeadNow(ManagedObject hitPointObj, ManagedObject? conditionObj) => false;
-        private bool TryKillViaDamageParamAndHit(ManagedObject? conditionObj) => false;
         // PLACEHOLDER-END
 
         // ==================== STATE ====================
@@ -63,6 +28,10 @@ namespace RE2DotNet_CC
         public bool IsGameReady => _isGameReady;
         public bool IsPlayerAlive => _isPlayerAlive;
 
+        // Player health and status (heal, hurt, onehp, fullheal)
+        public float CurrentHealth => _currentHealth;
+        public float MaxHealth => _maxHealth;
+
         // Scene lookups and post-effect filters
         private readonly HashSet<string> _loggedFolderTypeSignatures = new();
         private string? _lastSceneRootLookupSignature;
@@ -77,7 +46,24 @@ namespace RE2DotNet_CC
             "Ac0017", "Ac0018", "Ac0019", "Ac0020", "Ac0021", "Ac0022", "Ac0030", "Ac0032"
         };
 
-        // Player scale (wide, narrow, giant, tiny)
+        /// <summary>The costumes the costume swap picks from; Costume_A is the noir costume.</summary>
+        private static readonly string[] CostumeNames = { "Costume_Default", "Costume_A", "Costume_B", "Costume_C" };
+
+        // One-hit KO, invulnerability and field of view (ohko, invul, wide, narrow)
+        private readonly EffectTimer _ohkoTimer = new();
+        private int _ohkoOriginalHitPoint;
+        private readonly EffectTimer _invulTimer = new();
+        private bool _originalInvincible;
+        private bool _originalNoDamage;
+        private readonly EffectTimer _fovTimer = new();
+        private float _originalFOV;
+        private float _targetFOV;
+
+        public bool IsOneHitKO => _ohkoTimer.Active;
+        public bool IsInvulnerable => _invulTimer.Active;
+        public bool IsFOVActive => _fovTimer.Active;
+
+        // Player scale (giant, tiny)
         private bool _scaleActive;
         private bool _isGiant;
         private float _scaleTimer;
@@ -122,6 +108,20 @@ namespace RE2DotNet_CC
         private readonly HashSet<string> MotionPauseNodes = new() { "Grapple", "Damage", "Dead" };
 
         public bool IsSpeedActive => _speedActive;
+
+        // Enemy size and speed (enemygiant, enemytiny, enemyfast, enemyslow)
+        private bool _enemySizeActive;
+        private float _enemySizeTimer;
+        private bool _enemySizeWasPaused;
+        private int _enemySizeRequestId;
+        private string? _enemySizeRequestID;
+        private readonly Dictionary<ManagedObject, (float X, float Y, float Z)> _enemyOriginalScales = new();
+        private bool _enemySpeedActive;
+        private float _enemySpeedTimer;
+        private bool _enemySpeedWasPaused;
+        private int _enemySpeedRequestId;
+        private string? _enemySpeedRequestID;
+        private readonly Dictionary<ManagedObject, float> _enemyOriginalSpeeds = new();
 
         private static bool IsLoggingEnabled => Logger.IsEnabled;
 
@@ -435,6 +435,23 @@ namespace RE2DotNet_CC
             }
 
             return results;
+        }
+
+        /// <summary>
+        /// The game objects held by an array or other collection; anything else gives none.
+        /// </summary>
+        private IEnumerable<UnifiedObject> EnumerateUnifiedList(object? list)
+        {
+            if (list is System.Collections.IEnumerable items)
+            {
+                foreach (var item in items)
+                {
+                    if (item is UnifiedObject unified)
+                    {
+                        yield return unified;
+                    }
+                }
+            }
         }
 
         private void LogFolderTypeMethodsIfNeeded(TypeDefinition folderType)
@@ -769,6 +786,79 @@ namespace RE2DotNet_CC
             catch { }
         }
 
+        /// <summary>
+        /// Destroys every accessory found in the scene, then creates a GameObject named by the
+        /// accessory id under the player's head GameObject.
+        /// </summary>
+        public bool TryWearAccessory(string accessoryId)
+        {
+            try
+            {
+                var id = NormalizeAccessoryId(accessoryId);
+                var head = GetPlayerHeadGameObject();
+                if (id == null || head == null)
+                {
+                    return false;
+                }
+
+                foreach (var gameObject in GetSceneRootGameObjects())
+                {
+                    var name = GetGameObjectName(gameObject);
+                    if (IsAccessoryObjectName(name))
+                    {
+                        LogInfo($"GameState: Removing accessory {TryGetGameObjectFullPath(gameObject) ?? name}");
+                        DestroyGameObject(gameObject);
+                    }
+                }
+
+                var createMethod = API.GetTDB()?.FindType("via.GameObject")?.FindMethod("create(System.String)");
+                if (createMethod?.Invoke(null, new object?[] { id }) is not ManagedObject accessory)
+                {
+                    return false;
+                }
+
+                var transform = accessory.Call("get_Transform") as ManagedObject;
+                transform?.Call("set_Parent", head.Call("get_Transform")!);
+                LogInfo($"GameState: Accessory on {TryGetGameObjectFullPath(accessory) ?? id}");
+                return true;
+            }
+            catch (Exception ex)
+            {
+                LogError($"GameState: Error putting on accessory - {ex.Message}");
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Gives the player another costume picked at random; the noir costume (Costume_A) is
+        /// among the picks only while Allow Noir Costume is on.
+        /// </summary>
+        public bool TryRandomizeCostume()
+        {
+            try
+            {
+                var playerManager = API.GetManagedSingleton("app.ropeway.PlayerManager");
+                if (playerManager == null)
+                {
+                    return false;
+                }
+
+                var current = playerManager.Call("get_CurrentCostume") as string;
+                var choices = CostumeNames
+                    .Where(name => name != current && (name != "Costume_A" || RE2CrowdControlPlugin.AllowNoirCostume))
+                    .ToList();
+                var costume = choices[_random.Next(choices.Count)];
+                playerManager.Call("set_CurrentCostume", costume);
+                LogInfo($"GameState: Costume changed to {costume}");
+                return true;
+            }
+            catch (Exception ex)
+            {
+                LogError($"GameState: Error changing costume - {ex.Message}");
+                return false;
+            }
+        }
+
         public bool TryApplyPostEffectFilter(string filterKey)
         {
             try
@@ -860,6 +950,23 @@ namespace RE2DotNet_CC
                 LogError($"GameState: Error applying filter - {ex.Message}");
                 return false;
             }
+        }
+
+        /// <summary>The post-effect custom layer of the current scene.</summary>
+        private ManagedObject? GetPostEffectCustomLayer()
+        {
+            var scene = API.GetNativeSingleton("via.SceneManager")?.Call("get_CurrentScene") as ManagedObject;
+            return scene?.Call("get_PostEffectCustomLayer") as ManagedObject;
+        }
+
+        private IEnumerable<ManagedObject> GetPostEffectFilterParams(ManagedObject layer)
+        {
+            return EnumerateUnifiedList(layer.Call("get_FilterParams")).OfType<ManagedObject>();
+        }
+
+        private string? GetPostEffectParamName(ManagedObject param)
+        {
+            return param.Call("get_Name") as string;
         }
 
         private static string? NormalizeAccessoryId(string accessoryId)

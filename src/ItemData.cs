@@ -10,12 +10,70 @@ namespace RE2DotNet_CC
     {
         public static readonly HashSet<string> LeonWeapons = new()
         {
-            "matilda", "m19", "jmb", "w870", "mq11", "lightning", "flame"
+            "matilda", "m19", "jmb", "w870", "mq11", "lightning", "flame",
+            "atm4", "knife", "antitank", "grenade", "flash"
         };
 
         public static readonly HashSet<string> ClaireWeapons = new()
         {
-            "quick", "mup", "broom", "sls60", "le5", "gm79", "spark"
+            "quick", "mup", "broom", "sls60", "le5", "gm79", "spark",
+            "atm4", "knife", "antitank", "grenade", "flash"
+        };
+
+        /// <summary>The game's weapon ids (the slots' WeaponType), keyed like the giveweap_ codes.</summary>
+        public static readonly Dictionary<string, int> WeaponIds = new()
+        {
+            ["matilda"] = 1,
+            ["m19"] = 2,
+            ["jmb"] = 3,
+            ["quick"] = 4,
+            ["mup"] = 7,
+            ["broom"] = 8,
+            ["sls60"] = 9,
+            ["w870"] = 11,
+            ["mq11"] = 21,
+            ["le5"] = 23,
+            ["lightning"] = 31,
+            ["gm79"] = 42,
+            ["flame"] = 43,
+            ["spark"] = 44,
+            ["atm4"] = 45,
+            ["knife"] = 46,
+            ["antitank"] = 49,
+            ["emf"] = 51,
+            ["grenade"] = 65,
+            ["flash"] = 66,
+        };
+
+        /// <summary>Weapons that take two inventory slots.</summary>
+        public static readonly HashSet<string> BigWeapons = new()
+        {
+            "w870", "mq11", "le5", "gm79", "flame", "spark", "atm4", "antitank"
+        };
+
+        /// <summary>How many rounds a given weapon comes loaded with.</summary>
+        public static readonly Dictionary<string, int> WeaponAmmo = new()
+        {
+            ["matilda"] = 15,
+            ["m19"] = 8,
+            ["jmb"] = 13,
+            ["quick"] = 6,
+            ["mup"] = 16,
+            ["broom"] = 14,
+            ["sls60"] = 5,
+            ["w870"] = 4,
+            ["mq11"] = 50,
+            ["le5"] = 32,
+            ["lightning"] = 7,
+            ["gm79"] = 1,
+            ["flame"] = 100,
+            ["spark"] = 100,
+            ["atm4"] = 1,
+            ["knife"] = 1,
+            ["antitank"] = 1,
+            ["emf"] = 1,
+            ["grenade"] = 1,
+            ["flash"] = 1,
         };
 
         public static readonly HashSet<string> LeonAmmo = new()

@@ -144,8 +144,10 @@ namespace RE2DotNet_CC
             {
                 _config.AllWeapons = allWeapons;
                 _config.Save();
-                // Clearing this forces the menu visibility to be resent on the next ready frame.
+                // Clearing these forces the menu visibility to be resent on the next ready frame;
+                // the flag alone would stop at the unchanged-character check.
                 _lastMenuAllWeapons = false;
+                _lastMenuCharacterName = "";
             }
 
             bool allowNoirCostume = _config.AllowNoirCostume;

@@ -65,6 +65,9 @@ namespace REFrameworkNET
         /// <summary>Runs a static method of this type.</summary>
         public object? Invoke(string methodName, object[] args) => FindMethod(methodName)?.Invoke(null, args);
 
+        /// <summary>A new instance of this type, its fields unset.</summary>
+        public ManagedObject CreateInstance(int flags) => new ManagedObject(this);
+
         public TypeDefinition Def(string name, MethodBody body)
         {
             _methods[name] = new Method(name, body);

@@ -128,6 +128,7 @@ namespace StandIn
                 API.ManagedSingletons["app.ropeway.gui.GUIMaster"] = GuiMaster;
                 API.NativeSingletons["via.SceneManager"] = sceneManager;
 
+                BuildHealth();
                 BuildCamera();
                 BuildMotion();
                 BuildInventory();
@@ -136,6 +137,7 @@ namespace StandIn
             }
         }
 
+        static partial void BuildHealth();
         static partial void BuildCamera();
         static partial void BuildMotion();
         static partial void BuildInventory();
@@ -225,7 +227,10 @@ namespace StandIn
         public static void EndFrame()
         {
             if (Bool(LoadBehavior.GetField("KeepRequest"))) LoadBehavior.SetField("KeepRequest", false);
+            EndFrameCamera();
         }
+
+        static partial void EndFrameCamera();
 
         /// <summary>Host command: a summary of the world's state.</summary>
         public static string Describe()
