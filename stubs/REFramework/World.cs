@@ -240,10 +240,9 @@ namespace StandIn
                 $"player {Player.GetField("Name")} hp {HitPoint.GetField("CurrentHitPoint")}/{HitPoint.GetField("DefaultHitPoint")} dead {HitPoint.GetField("IsDead")}",
                 $"menu open {GuiMaster.GetField("IsOpenPause")}, main state {MainFlow.GetField("_CurrentMainState")}",
             };
-            DescribeAreas(lines);
+            lines.Add(DescribeInventory());
             return string.Join(Environment.NewLine, lines);
         }
 
-        static partial void DescribeAreas(List<string> lines);
     }
 }
