@@ -9,10 +9,6 @@ namespace RE2DotNet_CC
 {
     public partial class GameState
     {
-
-        // PLACEHOLDER-BEGIN (each area replaces its members with the real ones beside its code)
-        // PLACEHOLDER-END
-
         // ==================== STATE ====================
 
         private object? _playerManager;

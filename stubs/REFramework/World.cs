@@ -241,6 +241,7 @@ namespace StandIn
                 $"menu open {GuiMaster.GetField("IsOpenPause")}, main state {MainFlow.GetField("_CurrentMainState")}",
             };
             lines.Add(DescribeInventory());
+            DescribeEnemies(lines);
             return string.Join(Environment.NewLine, lines);
         }
 
