@@ -27,6 +27,7 @@ public sealed class Harness : IDisposable
         if (configJson != null) File.WriteAllText(ConfigPath, configJson);
         PluginConfig.ConfigPath = ConfigPath;
         World.Build();
+        EnemySpawnManager.ClearAll();
         World.Changed += Changes.Enqueue;
         Cc.Start();
         Host.Start();
