@@ -1105,23 +1105,24 @@ namespace RE2DotNet_CC
         public void SetInvincibilityRequestId(int requestId, string? requestID) => _invulTimer.SetRequest(requestId, requestID);
 
         /// <summary>
-        /// The countdown of one timed effect (one-hit KO, invulnerability, field of view) and the
-        /// Crowd Control request that owns it. Time passes only on ready frames. Tick reports the
-        /// pause on every not-ready frame and the resume on the first ready frame after one.
+        /// The countdown of one timed effect (one-hit KO, invulnerability, field of view, enemy size
+        /// and speed) and the Crowd Control request that owns it. Time passes only on ready frames.
+        /// Tick reports the pause on every not-ready frame and the resume on the first ready frame
+        /// after one.
         /// </summary>
         private sealed class EffectTimer
         {
             private float _remaining;
-            private bool _paused;
 
             public bool Active { get; private set; }
+            public bool Paused { get; private set; }
             public int RequestId { get; private set; }
             public string? RequestID { get; private set; }
 
-            public void Start(int durationMs)
+            public void Start(long durationMs)
             {
                 _remaining = durationMs / 1000f;
-                _paused = false;
+                Paused = false;
                 Active = true;
             }
 
@@ -1135,8 +1136,8 @@ namespace RE2DotNet_CC
             public bool Tick(float deltaTime, bool isGameReady, out bool isPaused, out bool justResumed)
             {
                 isPaused = !isGameReady;
-                justResumed = isGameReady && _paused;
-                _paused = isPaused;
+                justResumed = isGameReady && Paused;
+                Paused = isPaused;
                 if (isPaused)
                     return true;
 

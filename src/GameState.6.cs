@@ -1207,8 +1207,8 @@ namespace RE2DotNet_CC
 
         // ==================== ENEMY SIZE AND SPEED ====================
 
-        public bool IsEnemySizeActive => _enemySizeActive;
-        public bool IsEnemySpeedActive => _enemySpeedActive;
+        public bool IsEnemySizeActive => _enemySizeTimer.Active;
+        public bool IsEnemySpeedActive => _enemySpeedTimer.Active;
 
         /// <summary>
         /// Scale every active enemy by scaleFactor for durationMs, keeping each one's own scale to
@@ -1216,7 +1216,7 @@ namespace RE2DotNet_CC
         /// </summary>
         public bool StartEnemySize(float scaleFactor, long durationMs)
         {
-            if (_enemySizeActive)
+            if (_enemySizeTimer.Active)
                 return false;
 
             var activeEnemyList = GetAllActiveEnemies();
@@ -1238,9 +1238,8 @@ namespace RE2DotNet_CC
             if (_enemyOriginalScales.Count == 0)
                 return false;
 
-            _enemySizeTimer = durationMs / 1000f;
-            _enemySizeActive = true;
-            LogInfo($"GameState: Enemy size x{scaleFactor} for {_enemySizeTimer}s on {_enemyOriginalScales.Count} enemies");
+            _enemySizeTimer.Start(durationMs);
+            LogInfo($"GameState: Enemy size x{scaleFactor} for {durationMs}ms on {_enemyOriginalScales.Count} enemies");
             return true;
         }
 
@@ -1250,7 +1249,7 @@ namespace RE2DotNet_CC
         /// </summary>
         public bool StartEnemySpeed(float speedFactor, long durationMs)
         {
-            if (_enemySpeedActive)
+            if (_enemySpeedTimer.Active)
                 return false;
 
             var activeEnemyList = GetAllActiveEnemies();
@@ -1272,9 +1271,8 @@ namespace RE2DotNet_CC
             if (_enemyOriginalSpeeds.Count == 0)
                 return false;
 
-            _enemySpeedTimer = durationMs / 1000f;
-            _enemySpeedActive = true;
-            LogInfo($"GameState: Enemy speed x{speedFactor} for {_enemySpeedTimer}s on {_enemyOriginalSpeeds.Count} enemies");
+            _enemySpeedTimer.Start(durationMs);
+            LogInfo($"GameState: Enemy speed x{speedFactor} for {durationMs}ms on {_enemyOriginalSpeeds.Count} enemies");
             return true;
         }
 
@@ -1284,7 +1282,7 @@ namespace RE2DotNet_CC
         /// </summary>
         public bool UpdateEnemySize(float deltaTime, bool isGameReady, out bool isPaused, out bool justResumed)
         {
-            if (TickEnemyEffect(ref _enemySizeTimer, ref _enemySizeWasPaused, deltaTime, isGameReady, out isPaused, out justResumed))
+            if (TickEnemyEffect(_enemySizeTimer, deltaTime, isGameReady, out isPaused, out justResumed))
                 return true;
 
             foreach (var (transform, scale) in _enemyOriginalScales)
@@ -1292,7 +1290,6 @@ namespace RE2DotNet_CC
                 SetEnemyScale(transform, scale.X, scale.Y, scale.Z);
             }
             _enemyOriginalScales.Clear();
-            _enemySizeActive = false;
             LogInfo("GameState: Enemy size effect ended, sizes restored");
             return false;
         }
@@ -1302,7 +1299,7 @@ namespace RE2DotNet_CC
         /// </summary>
         public bool UpdateEnemySpeed(float deltaTime, bool isGameReady, out bool isPaused, out bool justResumed)
         {
-            if (TickEnemyEffect(ref _enemySpeedTimer, ref _enemySpeedWasPaused, deltaTime, isGameReady, out isPaused, out justResumed))
+            if (TickEnemyEffect(_enemySpeedTimer, deltaTime, isGameReady, out isPaused, out justResumed))
                 return true;
 
             foreach (var (motion, speed) in _enemyOriginalSpeeds)
@@ -1310,24 +1307,21 @@ namespace RE2DotNet_CC
                 motion.Call("set_SecondaryPlaySpeed", speed);
             }
             _enemyOriginalSpeeds.Clear();
-            _enemySpeedActive = false;
             LogInfo("GameState: Enemy speed effect ended, speeds restored");
             return false;
         }
 
         /// <summary>
-        /// Counts an enemy effect's time down on ready frames only. OnUpdateMotion sends Paused or
-        /// Resumed on every frame that sets isPaused or justResumed, so each is set only on the
-        /// frame the pause begins or ends. Returns false once the time has run out.
+        /// Ticks an enemy effect's timer. OnUpdateMotion sends Paused on every enemy frame that
+        /// sets isPaused, so it is set only on the frame the pause begins. Returns false once the
+        /// time has run out.
         /// </summary>
-        private static bool TickEnemyEffect(ref float timer, ref bool wasPaused, float deltaTime, bool isGameReady, out bool isPaused, out bool justResumed)
+        private static bool TickEnemyEffect(EffectTimer timer, float deltaTime, bool isGameReady, out bool isPaused, out bool justResumed)
         {
-            isPaused = !isGameReady && !wasPaused;
-            justResumed = isGameReady && wasPaused;
-            wasPaused = !isGameReady;
-            if (isGameReady)
-                timer -= deltaTime;
-            return timer > 0f;
+            var wasPaused = timer.Paused;
+            var stillActive = timer.Tick(deltaTime, isGameReady, out isPaused, out justResumed);
+            isPaused &= !wasPaused;
+            return stillActive;
         }
 
         private static void SetEnemyScale(ManagedObject transform, float x, float y, float z)
@@ -1339,36 +1333,16 @@ namespace RE2DotNet_CC
             transform.Call("set_LocalScale", scale);
         }
 
-        public int GetEnemySizeRequestId()
-        {
-            return _enemySizeRequestId;
-        }
+        public int GetEnemySizeRequestId() => _enemySizeTimer.RequestId;
 
-        public string? GetEnemySizeRequestID()
-        {
-            return _enemySizeRequestID;
-        }
+        public string? GetEnemySizeRequestID() => _enemySizeTimer.RequestID;
 
-        public void SetEnemySizeRequestId(int requestId, string? requestID)
-        {
-            _enemySizeRequestId = requestId;
-            _enemySizeRequestID = requestID;
-        }
+        public void SetEnemySizeRequestId(int requestId, string? requestID) => _enemySizeTimer.SetRequest(requestId, requestID);
 
-        public int GetEnemySpeedRequestId()
-        {
-            return _enemySpeedRequestId;
-        }
+        public int GetEnemySpeedRequestId() => _enemySpeedTimer.RequestId;
 
-        public string? GetEnemySpeedRequestID()
-        {
-            return _enemySpeedRequestID;
-        }
+        public string? GetEnemySpeedRequestID() => _enemySpeedTimer.RequestID;
 
-        public void SetEnemySpeedRequestId(int requestId, string? requestID)
-        {
-            _enemySpeedRequestId = requestId;
-            _enemySpeedRequestID = requestID;
-        }
+        public void SetEnemySpeedRequestId(int requestId, string? requestID) => _enemySpeedTimer.SetRequest(requestId, requestID);
     }
 }

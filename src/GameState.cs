@@ -106,17 +106,9 @@ namespace RE2DotNet_CC
         public bool IsSpeedActive => _speedActive;
 
         // Enemy size and speed (enemygiant, enemytiny, enemyfast, enemyslow)
-        private bool _enemySizeActive;
-        private float _enemySizeTimer;
-        private bool _enemySizeWasPaused;
-        private int _enemySizeRequestId;
-        private string? _enemySizeRequestID;
+        private readonly EffectTimer _enemySizeTimer = new();
         private readonly Dictionary<ManagedObject, (float X, float Y, float Z)> _enemyOriginalScales = new();
-        private bool _enemySpeedActive;
-        private float _enemySpeedTimer;
-        private bool _enemySpeedWasPaused;
-        private int _enemySpeedRequestId;
-        private string? _enemySpeedRequestID;
+        private readonly EffectTimer _enemySpeedTimer = new();
         private readonly Dictionary<ManagedObject, float> _enemyOriginalSpeeds = new();
 
         private static bool IsLoggingEnabled => Logger.IsEnabled;
