@@ -71,10 +71,7 @@ public class EnemiesTests
         using var h = new Harness();
         var original = Value(code);
         var id = h.Response(code, 500).GetProperty("id").GetInt32();
-        h.Host.Command("menu");
-        h.UntilStatus(id, 6);
-        var menuUntil = DateTime.Now.AddMilliseconds(600);
-        h.Until(() => DateTime.Now > menuUntil, "the menu has been open longer than the effect");
+        h.HoldInMenu(id, 600);
         Assert.NotEqual(original, Value(code));
         h.Host.Command("menu");
         h.UntilStatus(id, 8);

@@ -67,13 +67,23 @@ public sealed class Harness : IDisposable
     {
         var id = Cc.SendStart(code, durationMs, viewer);
         Assert.NotEqual(0, id);
-        Until(() => ResponsesFor(id).Count > 0, $"'{code}' is answered");
+        // No frames run meanwhile: a frame's refresh of GameState would race the effect's checks.
+        Assert.True(SpinWait.SpinUntil(() => ResponsesFor(id).Count > 0, TimeSpan.FromSeconds(10)), $"'{code}' is answered");
         return ResponsesFor(id)[0];
     }
 
     /// <summary>Waits for a status message (Paused, Resumed, Stopped) for a request id.</summary>
     public void UntilStatus(int id, int status) =>
         Until(() => ResponsesFor(id).Any(m => m.GetProperty("status").GetInt32() == status), $"status {status} for request {id}");
+
+    /// <summary>Opens the menu, waits for the request's Paused and keeps the menu open for heldMs.</summary>
+    public void HoldInMenu(int id, int heldMs)
+    {
+        Host.Command("menu");
+        UntilStatus(id, 6);
+        var menuUntil = DateTime.Now.AddMilliseconds(heldMs);
+        Until(() => DateTime.Now > menuUntil, "the menu has been open long enough");
+    }
 
     public void Dispose()
     {

@@ -26,8 +26,7 @@ public class RequestTests
     {
         using var h = new Harness();
         if (code == "fullheal") h.Host.Command("hp 600");
-        var id = h.Cc.SendStart(code);
-        h.Until(() => h.ResponsesFor(id).Count > 0, "the answer");
+        var id = h.Response(code).GetProperty("id").GetInt32();
         h.Frames(5);
         var answer = Assert.Single(h.ResponsesFor(id));
         Assert.Equal(status, answer.GetProperty("status").GetInt32());

@@ -50,10 +50,7 @@ public class TimedTests
         var started = h.Response(code, 500);
         var id = started.GetProperty("id").GetInt32();
         h.Frames(2);
-        h.Host.Command("menu");
-        h.UntilStatus(id, 6);
-        var menuUntil = DateTime.Now.AddMilliseconds(600);
-        h.Until(() => DateTime.Now > menuUntil, "the menu has been open longer than the effect");
+        h.HoldInMenu(id, 600);
         Assert.NotEqual(original, Value(code));
         h.Host.Command("menu");
         h.UntilStatus(id, 8);
