@@ -705,9 +705,8 @@ namespace RE2DotNet_CC
             // Apply scale
             ApplyScale();
             
-            // Expiry after this frame's decrement restores the original scale right away instead
-            // of waiting a frame; the camera transform and height are not cleared here, so the
-            // stale-state check on the next call clears them.
+            // Expiry after this frame's decrement restores the original scale and camera height
+            // right away instead of waiting a frame.
             if (_scaleTimer <= 0)
             {
                 // Restore original scale
@@ -715,6 +714,12 @@ namespace RE2DotNet_CC
                 {
                     LogInfo($"GameState: Scale effect expired, restoring scale to {_originalScale}");
                     RestoreScale();
+                }
+                
+                // Restore camera height if it was modified
+                if (_originalCameraY.HasValue && _cameraTransform != null)
+                {
+                    RestoreCameraHeight();
                 }
                 
                 // Clear all scale state
@@ -725,6 +730,8 @@ namespace RE2DotNet_CC
                 _scaleWasPaused = false;
                 _targetScale = 1f;
                 _isGiant = false; // Clear giant mode flag
+                _originalCameraY = null;
+                _cameraTransform = null;
                 _aimZoomOffset = 0f;
                 _aimForwardX = 0f;
                 _aimForwardZ = 0f;

@@ -204,16 +204,16 @@ namespace RE2DotNet_CC
                         if (joints != null)
                         {
                             Array? jointsArray = joints as Array;
-                            if (jointsArray != null && jointsArray.Length > 0)
+                            // The engine's joint list is a managed array object, read by index
+                            object? firstJoint = jointsArray != null && jointsArray.Length > 0
+                                ? jointsArray.GetValue(0)
+                                : (joints as ManagedObject)?.Call("get_Item", 0);
+                            if (firstJoint != null)
                             {
-                                object? firstJoint = jointsArray.GetValue(0);
-                                if (firstJoint != null)
+                                ManagedObject? jointManaged = firstJoint as ManagedObject;
+                                if (jointManaged != null)
                                 {
-                                    ManagedObject? jointManaged = firstJoint as ManagedObject;
-                                    if (jointManaged != null)
-                                    {
-                                        cameraPosObj = jointManaged.Call("get_Position");
-                                    }
+                                    cameraPosObj = jointManaged.Call("get_Position");
                                 }
                             }
                         }
@@ -638,6 +638,15 @@ namespace RE2DotNet_CC
                             if (zField != null)
                             {
                                 z = Convert.ToSingle(zField.GetValue(posValueType));
+                            }
+
+                            // A vector without such fields answers by index, as in ApplyCameraHeight
+                            if (x == 0f || z == 0f)
+                            {
+                                object? xItem = posValueType.Call("get_Item", 0);
+                                object? zItem = posValueType.Call("get_Item", 2);
+                                if (xItem != null) x = Convert.ToSingle(xItem);
+                                if (zItem != null) z = Convert.ToSingle(zItem);
                             }
                         }
                         catch { }

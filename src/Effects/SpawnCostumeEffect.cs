@@ -32,8 +32,12 @@ public class SpawnCostumeEffect : EffectBase
             return Task.FromResult((int)CCResponseStatus.Retry);
         }
 
-        // Stamped before the swap, so a failed swap also starts the cooldown.
-        Interlocked.Exchange(ref _lastCostumeTickMs, now);
+        // Stamped before the swap, so a failed swap also starts the cooldown. Only one of two
+        // requests that both passed the check above can stamp it; the other retries.
+        if (Interlocked.CompareExchange(ref _lastCostumeTickMs, now, last) != last)
+        {
+            return Task.FromResult((int)CCResponseStatus.Retry);
+        }
 
         if (gameState.TryRandomizeCostume())
         {

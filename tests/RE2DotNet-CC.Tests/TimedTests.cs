@@ -60,6 +60,8 @@ public class TimedTests
         var stopped = h.ResponsesFor(id).Last();
         Assert.Equal(started.GetProperty("requestID").GetString(), stopped.GetProperty("requestID").GetString());
         Assert.Equal(original, Value(code));
+        // The player stands still, so the camera only changes height; its restore keeps its place.
+        Assert.All(h.Changes.Where(c => c.StartsWith("[world] Camera.Transform.Position")), c => Assert.EndsWith(", -2)", c));
     }
 
     [Theory]
