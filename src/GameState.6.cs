@@ -1179,8 +1179,7 @@ namespace RE2DotNet_CC
             x = y = z = 0f;
             try
             {
-                var player = API.GetManagedSingleton("app.ropeway.PlayerManager")?.Call("get_CurrentPlayer") as ManagedObject;
-                var position = (player?.Call("get_Transform") as ManagedObject)?.Call("get_Position") as REFrameworkNET.ValueType;
+                var position = (GetPlayerTransform() as ManagedObject)?.Call("get_Position") as REFrameworkNET.ValueType;
                 if (position == null)
                     return null;
 
