@@ -129,10 +129,10 @@ namespace RE2DotNet_CC
 
             try
             {
-                if (((UnifiedObject)conditionObj).GetTypeDefinition()?.FindMethod("set_" + status) == null)
+                if (conditionObj.GetTypeDefinition()?.FindMethod("set_" + status) == null)
                     return false;
 
-                ((UnifiedObject)conditionObj).Call("set_" + status, value);
+                conditionObj.Call("set_" + status, value);
                 LogInfo($"GameState: Player {status} set to {value}");
                 return true;
             }
@@ -165,7 +165,7 @@ namespace RE2DotNet_CC
                     UpdatePlayerCondition();
                     if (_hitPointController != null)
                         break;
-                    System.Threading.Thread.Sleep(10);
+                    Thread.Sleep(10);
                 }
                 if (_hitPointController == null)
                 {
@@ -195,26 +195,26 @@ namespace RE2DotNet_CC
                     {
                         // A hard cast. If it throws, the catch below falls back to a direct
                         // zero-and-dead call.
-                        var hitPointObj = (REFrameworkNET.ManagedObject)_hitPointController;
+                        var hitPointObj = (ManagedObject)_hitPointController;
                         // May be null. Every helper that takes the condition accepts null.
-                        var conditionObj = _currentPlayerCondition as REFrameworkNET.ManagedObject;
+                        var conditionObj = _currentPlayerCondition as ManagedObject;
 
                         // Check if invincibility is active and disable it before killing
                         try
                         {
-                            var invincible = ((UnifiedObject)(ManagedObject)_hitPointController).Call("get_Invincible");
-                            var noDamage = ((UnifiedObject)(ManagedObject)_hitPointController).Call("get_NoDamage");
+                            var invincible = hitPointObj.Call("get_Invincible");
+                            var noDamage = hitPointObj.Call("get_NoDamage");
                             
                             if (invincible != null && Convert.ToBoolean(invincible))
                             {
                                 LogInfo("GameState: Disabling Invincible flag");
-                                ((UnifiedObject)(ManagedObject)_hitPointController).Call("set_Invincible", false);
+                                hitPointObj.Call("set_Invincible", false);
                             }
                             
                             if (noDamage != null && Convert.ToBoolean(noDamage))
                             {
                                 LogInfo("GameState: Disabling NoDamage flag");
-                                ((UnifiedObject)(ManagedObject)_hitPointController).Call("set_NoDamage", false);
+                                hitPointObj.Call("set_NoDamage", false);
                             }
                         }
                         catch (Exception ex)
@@ -225,7 +225,7 @@ namespace RE2DotNet_CC
                         }
                         
                         // Get current health
-                        var currentHitPoint = ((UnifiedObject)(ManagedObject)_hitPointController).Call("get_CurrentHitPoint");
+                        var currentHitPoint = hitPointObj.Call("get_CurrentHitPoint");
                         // If health cannot be read, max health is assumed and the multi-step kill
                         // path is taken. If max is also zero, currentHp is 0 and only dead() is
                         // called.
@@ -281,7 +281,7 @@ namespace RE2DotNet_CC
                             hitPointObj.Call("addDamage", damageAmount);
                             
                             // Check health after addDamage
-                            var afterDamageHpRaw = ((UnifiedObject)hitPointObj).Call("get_CurrentHitPoint");
+                            var afterDamageHpRaw = hitPointObj.Call("get_CurrentHitPoint");
                             // -1 only marks an unreadable value in the log. It is not used for any
                             // decision.
                             var afterDamageHp = afterDamageHpRaw != null ? Convert.ToInt32(afterDamageHpRaw) : -1;
@@ -291,7 +291,7 @@ namespace RE2DotNet_CC
                             hitPointObj.Call("set_CurrentHitPoint", 0);
                             
                             // Check if still not dead - if addDamage didn't kill, force dead()
-                            var isDeadRaw = ((UnifiedObject)hitPointObj).Call("get_IsDead");
+                            var isDeadRaw = hitPointObj.Call("get_IsDead");
                             // A null IsDead reads as not dead, so dead() is then called.
                             var isDead = isDeadRaw != null && Convert.ToBoolean(isDeadRaw);
                             LogInfo($"GameState: IsDead after setting HP to 0: {isDead}");
@@ -303,9 +303,9 @@ namespace RE2DotNet_CC
                             }
                             
                             // Final check
-                            var finalHpRaw = ((UnifiedObject)hitPointObj).Call("get_CurrentHitPoint");
+                            var finalHpRaw = hitPointObj.Call("get_CurrentHitPoint");
                             var finalHp = finalHpRaw != null ? Convert.ToInt32(finalHpRaw) : -1;
-                            var finalIsDeadRaw = ((UnifiedObject)hitPointObj).Call("get_IsDead");
+                            var finalIsDeadRaw = hitPointObj.Call("get_IsDead");
                             var finalIsDead = finalIsDeadRaw != null && Convert.ToBoolean(finalIsDeadRaw);
                             LogInfo($"GameState: Final state - HP: {finalHp}, IsDead: {finalIsDead}");
                             
@@ -326,7 +326,7 @@ namespace RE2DotNet_CC
                         {
                             // Already at 0 HP, just call dead()
                             LogInfo("GameState: Player already at 0 HP, just calling dead()");
-                            ((UnifiedObject)(ManagedObject)_hitPointController).Call("dead");
+                            hitPointObj.Call("dead");
 
                             if (IsPlayerDeadNow(hitPointObj, conditionObj))
                             {
@@ -347,15 +347,15 @@ namespace RE2DotNet_CC
                         LogError($"GameState: Error in kill sequence - {ex.Message}, falling back to set_CurrentHitPoint");
                         try
                         {
-                            ((UnifiedObject)(ManagedObject)_hitPointController).Call("set_CurrentHitPoint", 0);
-                            ((UnifiedObject)(ManagedObject)_hitPointController).Call("dead");
+                            ((ManagedObject)_hitPointController).Call("set_CurrentHitPoint", 0);
+                            ((ManagedObject)_hitPointController).Call("dead");
                         }
-                        catch (Exception ex2)
+                        catch (Exception fallbackEx)
                         {
-                            LogError($"GameState: Fallback also failed - {ex2.Message}");
+                            LogError($"GameState: Fallback also failed - {fallbackEx.Message}");
                         }
 
-                        var conditionObjFallback = _currentPlayerCondition as REFrameworkNET.ManagedObject;
+                        var conditionObjFallback = _currentPlayerCondition as ManagedObject;
                         // This cast sits inside a catch block. If it throws, the outer catch
                         // reports failure.
                         if (IsPlayerDeadNow((ManagedObject)_hitPointController, conditionObjFallback))
@@ -379,14 +379,14 @@ namespace RE2DotNet_CC
                     try
                     {
                         LogInfo($"GameState: Using recovery({amount}) to heal player");
-                        ((UnifiedObject)(ManagedObject)_hitPointController).Call("recovery", amount);
+                        ((ManagedObject)_hitPointController).Call("recovery", amount);
                         _currentHealth = hitPoint;
                         _isPlayerAlive = _currentHealth > 0;
                     }
                     catch (Exception ex)
                     {
                         LogError($"GameState: Error using recovery method - {ex.Message}, falling back to set_CurrentHitPoint");
-                        ((UnifiedObject)(ManagedObject)_hitPointController).Call("set_CurrentHitPoint", hitPoint);
+                        ((ManagedObject)_hitPointController).Call("set_CurrentHitPoint", hitPoint);
                         _currentHealth = hitPoint;
                         _isPlayerAlive = _currentHealth > 0;
                     }
@@ -402,19 +402,19 @@ namespace RE2DotNet_CC
                         // Check if invincibility is active and disable it
                         try
                         {
-                            var invincible = ((UnifiedObject)(ManagedObject)_hitPointController).Call("get_Invincible");
-                            var noDamage = ((UnifiedObject)(ManagedObject)_hitPointController).Call("get_NoDamage");
+                            var invincible = ((ManagedObject)_hitPointController).Call("get_Invincible");
+                            var noDamage = ((ManagedObject)_hitPointController).Call("get_NoDamage");
                             
                             if (invincible != null && Convert.ToBoolean(invincible))
                             {
                                 LogInfo("GameState: Disabling Invincible flag for damage");
-                                ((UnifiedObject)(ManagedObject)_hitPointController).Call("set_Invincible", false);
+                                ((ManagedObject)_hitPointController).Call("set_Invincible", false);
                             }
                             
                             if (noDamage != null && Convert.ToBoolean(noDamage))
                             {
                                 LogInfo("GameState: Disabling NoDamage flag for damage");
-                                ((UnifiedObject)(ManagedObject)_hitPointController).Call("set_NoDamage", false);
+                                ((ManagedObject)_hitPointController).Call("set_NoDamage", false);
                             }
                         }
                         catch (Exception ex)
@@ -423,10 +423,10 @@ namespace RE2DotNet_CC
                         }
                         
                         LogInfo($"GameState: Using addDamage({damageAmount}) to damage player");
-                        ((UnifiedObject)(ManagedObject)_hitPointController).Call("addDamage", damageAmount);
+                        ((ManagedObject)_hitPointController).Call("addDamage", damageAmount);
                         
                         // Verify the health was set correctly
-                        var currentHitPointVal = ((UnifiedObject)(ManagedObject)_hitPointController).Call("get_CurrentHitPoint");
+                        var currentHitPointVal = ((ManagedObject)_hitPointController).Call("get_CurrentHitPoint");
                         // If the read returns null, the target is assumed to have been reached.
                         var actualHealth = currentHitPointVal != null ? Convert.ToSingle(currentHitPointVal) : hitPoint;
                         
@@ -436,10 +436,10 @@ namespace RE2DotNet_CC
                         {
                             // If the method didn't set it correctly, try setting directly as fallback
                             LogInfo($"GameState: addDamage resulted in {actualHealth}, expected {hitPoint}, using direct set as fallback");
-                            ((UnifiedObject)(ManagedObject)_hitPointController).Call("set_CurrentHitPoint", hitPoint);
+                            ((ManagedObject)_hitPointController).Call("set_CurrentHitPoint", hitPoint);
                             
                             // Re-verify
-                            currentHitPointVal = ((UnifiedObject)(ManagedObject)_hitPointController).Call("get_CurrentHitPoint");
+                            currentHitPointVal = ((ManagedObject)_hitPointController).Call("get_CurrentHitPoint");
                             actualHealth = currentHitPointVal != null ? Convert.ToSingle(currentHitPointVal) : hitPoint;
                         }
                         
@@ -451,7 +451,7 @@ namespace RE2DotNet_CC
                     catch (Exception ex)
                     {
                         LogError($"GameState: Error using addDamage method - {ex.Message}, falling back to set_CurrentHitPoint");
-                        ((UnifiedObject)(ManagedObject)_hitPointController).Call("set_CurrentHitPoint", hitPoint);
+                        ((ManagedObject)_hitPointController).Call("set_CurrentHitPoint", hitPoint);
                         _currentHealth = hitPoint;
                         _isPlayerAlive = _currentHealth > 0;
                     }
@@ -459,7 +459,7 @@ namespace RE2DotNet_CC
                 else
                 {
                     // Same value - set it directly
-                    ((UnifiedObject)(ManagedObject)_hitPointController).Call("set_CurrentHitPoint", hitPoint);
+                    ((ManagedObject)_hitPointController).Call("set_CurrentHitPoint", hitPoint);
                     // An equal value is written again and the cache is updated to match.
                     _currentHealth = hitPoint;
                     _isPlayerAlive = _currentHealth > 0;
@@ -496,7 +496,7 @@ namespace RE2DotNet_CC
                     UpdatePlayerCondition();
                     if (_hitPointController != null)
                         break;
-                    System.Threading.Thread.Sleep(10);
+                    Thread.Sleep(10);
                 }
                 if (_hitPointController == null)
                 {
@@ -505,8 +505,8 @@ namespace RE2DotNet_CC
                 }
             }
 
-            var hitPointObj = (REFrameworkNET.ManagedObject)_hitPointController;
-            var conditionObj = _currentPlayerCondition as REFrameworkNET.ManagedObject;
+            var hitPointObj = (ManagedObject)_hitPointController;
+            var conditionObj = _currentPlayerCondition as ManagedObject;
 
             LogInfo("GameState: ForceKillPlayer starting");
 
@@ -515,12 +515,12 @@ namespace RE2DotNet_CC
                 // Disable invincibility first
                 try
                 {
-                    var invincible = ((UnifiedObject)hitPointObj).Call("get_Invincible");
-                    var noDamage = ((UnifiedObject)hitPointObj).Call("get_NoDamage");
+                    var invincible = hitPointObj.Call("get_Invincible");
+                    var noDamage = hitPointObj.Call("get_NoDamage");
                     if (invincible != null && Convert.ToBoolean(invincible))
-                        ((UnifiedObject)hitPointObj).Call("set_Invincible", false);
+                        hitPointObj.Call("set_Invincible", false);
                     if (noDamage != null && Convert.ToBoolean(noDamage))
-                        ((UnifiedObject)hitPointObj).Call("set_NoDamage", false);
+                        hitPointObj.Call("set_NoDamage", false);
                 }
                 catch { }
 
@@ -531,9 +531,9 @@ namespace RE2DotNet_CC
                     // further down is reached.
                     if (conditionObj != null)
                     {
-                        var conditionType = ((UnifiedObject)conditionObj).GetTypeDefinition();
+                        var conditionType = conditionObj.GetTypeDefinition();
                         if (conditionType?.FindMethod("set_IsPoison") != null)
-                            ((UnifiedObject)conditionObj).Call("set_IsPoison", false);
+                            conditionObj.Call("set_IsPoison", false);
                     }
                 }
                 catch { }
@@ -579,21 +579,21 @@ namespace RE2DotNet_CC
                 {
                     // Damage is applied only when health reads as positive, but health is set to
                     // zero either way.
-                    var currentHp = ((UnifiedObject)hitPointObj).Call("get_CurrentHitPoint");
+                    var currentHp = hitPointObj.Call("get_CurrentHitPoint");
                     if (currentHp != null && Convert.ToInt32(currentHp) > 0)
                     {
                         int damage = 999999;
                         LogInfo($"GameState: Using addDamage({damage}) to kill player");
-                        ((UnifiedObject)hitPointObj).Call("addDamage", damage);
+                        hitPointObj.Call("addDamage", damage);
                     }
-                    ((UnifiedObject)hitPointObj).Call("set_CurrentHitPoint", 0);
+                    hitPointObj.Call("set_CurrentHitPoint", 0);
 
                     // TryForceDead already calls dead() when it exists. The second call happens
                     // only when it reported the player still alive.
                     if (!TryForceDead(hitPointObj))
                     {
-                        if (((UnifiedObject)hitPointObj).GetTypeDefinition()?.FindMethod("dead") != null)
-                            ((UnifiedObject)hitPointObj).Call("dead");
+                        if (hitPointObj.GetTypeDefinition()?.FindMethod("dead") != null)
+                            hitPointObj.Call("dead");
                     }
 
                     dead = IsPlayerDeadNow(hitPointObj, conditionObj);
@@ -644,7 +644,7 @@ namespace RE2DotNet_CC
 
             try
             {
-                var conditionType = ((UnifiedObject)conditionObj).GetTypeDefinition();
+                var conditionType = conditionObj.GetTypeDefinition();
                 if (conditionType == null)
                     return false;
 
@@ -656,7 +656,7 @@ namespace RE2DotNet_CC
                 {
                     if (conditionType.FindMethod(methodName) != null)
                     {
-                        ((UnifiedObject)conditionObj).Call(methodName);
+                        conditionObj.Call(methodName);
                         invoked = true;
                     }
                 }
@@ -666,7 +666,7 @@ namespace RE2DotNet_CC
                 {
                     if (conditionType.FindMethod(setterName) != null)
                     {
-                        ((UnifiedObject)conditionObj).Call(setterName, true);
+                        conditionObj.Call(setterName, true);
                         invoked = true;
                     }
                 }
@@ -695,10 +695,10 @@ namespace RE2DotNet_CC
 
             try
             {
-                if (((UnifiedObject)conditionObj).GetTypeDefinition()?.FindMethod("addDamageHitPoint") == null)
+                if (conditionObj.GetTypeDefinition()?.FindMethod("addDamageHitPoint") == null)
                     return false;
 
-                ((UnifiedObject)conditionObj).Call("addDamageHitPoint", 999999);
+                conditionObj.Call("addDamageHitPoint", 999999);
                 return true;
             }
             catch (Exception ex)
@@ -719,15 +719,15 @@ namespace RE2DotNet_CC
 
             try
             {
-                if (((UnifiedObject)conditionObj).GetTypeDefinition()?.FindMethod("onHitDamage") == null)
+                if (conditionObj.GetTypeDefinition()?.FindMethod("onHitDamage") == null)
                     return false;
 
                 var damageParam = TDB.Get()?.FindType("app.ropeway.DamageParam")?.CreateInstance(0);
                 if (damageParam == null)
                     return false;
 
-                ((UnifiedObject)damageParam).Call("set_Damage", 999999);
-                ((UnifiedObject)conditionObj).Call("onHitDamage", damageParam);
+                damageParam.Call("set_Damage", 999999);
+                conditionObj.Call("onHitDamage", damageParam);
                 return true;
             }
             catch (Exception ex)
@@ -746,10 +746,10 @@ namespace RE2DotNet_CC
                 if (playerManager == null)
                     return false;
 
-                if (((UnifiedObject)playerManager).GetTypeDefinition()?.FindMethod("damageCurrentPlayer") == null)
+                if (playerManager.GetTypeDefinition()?.FindMethod("damageCurrentPlayer") == null)
                     return false;
 
-                ((UnifiedObject)playerManager).Call("damageCurrentPlayer", 999999);
+                playerManager.Call("damageCurrentPlayer", 999999);
                 return true;
             }
             catch (Exception ex)
@@ -777,24 +777,24 @@ namespace RE2DotNet_CC
                 if (flowManager == null)
                     return false;
 
-                var flowType = ((UnifiedObject)flowManager).GetTypeDefinition();
+                var flowType = flowManager.GetTypeDefinition();
                 if (flowType == null)
                     return false;
 
                 // These flags are set before any route is chosen, so they apply to every path
                 // below.
                 if (flowType.FindMethod("set_UseGameOver") != null)
-                    ((UnifiedObject)flowManager).Call("set_UseGameOver", true);
+                    flowManager.Call("set_UseGameOver", true);
 
                 if (flowType.FindMethod("set_UseContinue") != null)
-                    ((UnifiedObject)flowManager).Call("set_UseContinue", true);
+                    flowManager.Call("set_UseContinue", true);
 
                 bool configured = false;
 
                 // Primary path: MainFlowManager.requestSceneInSaveDataActor.
                 if (flowType.FindMethod("requestSceneInSaveDataActor") != null)
                 {
-                    ((UnifiedObject)flowManager).Call("requestSceneInSaveDataActor");
+                    flowManager.Call("requestSceneInSaveDataActor");
                     // The primary path returns at once, and the GameOver flow configuration below
                     // is skipped.
                     return true;
@@ -803,7 +803,7 @@ namespace RE2DotNet_CC
                 ManagedObject? gameOverFlow = null;
                 if (flowType.FindMethod("get_GameOver") != null)
                 {
-                    var gameOverValue = ((UnifiedObject)flowManager).Call("get_GameOver");
+                    var gameOverValue = flowManager.Call("get_GameOver");
                     // A value that is not directly a ManagedObject is passed through
                     // ExtractFromInvokeRet.
                     gameOverFlow = gameOverValue as ManagedObject ?? ExtractFromInvokeRet(gameOverValue) as ManagedObject;
@@ -811,36 +811,36 @@ namespace RE2DotNet_CC
                 else
                 {
                     // Without a getter, the field of the same name is read instead.
-                    var gameOverValue = ((UnifiedObject)flowManager).GetField("GameOver");
+                    var gameOverValue = flowManager.GetField("GameOver");
                     gameOverFlow = gameOverValue as ManagedObject ?? ExtractFromInvokeRet(gameOverValue) as ManagedObject;
                 }
 
                 if (gameOverFlow != null)
                 {
-                    var gameOverType = ((UnifiedObject)gameOverFlow).GetTypeDefinition();
+                    var gameOverType = gameOverFlow.GetTypeDefinition();
                     if (gameOverType?.FindMethod("set_CacheIsContinue") != null)
-                        ((UnifiedObject)gameOverFlow).Call("set_CacheIsContinue", true);
+                        gameOverFlow.Call("set_CacheIsContinue", true);
 
                     if (gameOverType?.FindMethod("set_WaitToExitFlow") != null)
-                        ((UnifiedObject)gameOverFlow).Call("set_WaitToExitFlow", false);
+                        gameOverFlow.Call("set_WaitToExitFlow", false);
 
                     if (gameOverType?.FindMethod("set_IsNeedEnd") != null)
-                        ((UnifiedObject)gameOverFlow).Call("set_IsNeedEnd", false);
+                        gameOverFlow.Call("set_IsNeedEnd", false);
 
                     // Setup variants are tried in order and the first one found wins.
                     if (gameOverType?.FindMethod("setupSimple") != null)
                     {
-                        ((UnifiedObject)gameOverFlow).Call("setupSimple", app.ropeway.gui.GameOverFadeBehavior.Type.KEEP_SCREEN_BLACK, null);
+                        gameOverFlow.Call("setupSimple", app.ropeway.gui.GameOverFadeBehavior.Type.KEEP_SCREEN_BLACK, null);
                         configured = true;
                     }
                     else if (gameOverType?.FindMethod("setupWhite") != null)
                     {
-                        ((UnifiedObject)gameOverFlow).Call("setupWhite", app.ropeway.gui.GameOverFadeBehavior.Type.KEEP_SCREEN_BLACK, null);
+                        gameOverFlow.Call("setupWhite", app.ropeway.gui.GameOverFadeBehavior.Type.KEEP_SCREEN_BLACK, null);
                         configured = true;
                     }
                     else if (gameOverType?.FindMethod("setup") != null)
                     {
-                        ((UnifiedObject)gameOverFlow).Call("setup");
+                        gameOverFlow.Call("setup");
                         configured = true;
                     }
 
@@ -849,25 +849,25 @@ namespace RE2DotNet_CC
                     if (configured)
                     {
                         if (gameOverType?.FindMethod("setupExitFlow") != null)
-                            ((UnifiedObject)gameOverFlow).Call("setupExitFlow", false);
+                            gameOverFlow.Call("setupExitFlow", false);
                     }
 
                     if (configured)
                     {
                         if (gameOverType?.FindMethod("set_StateValue") != null)
                         {
-                            ((UnifiedObject)gameOverFlow).Call("set_StateValue", app.ropeway.gamemastering.GameOverFlow.State.READY_TO_INITIALIZE_SIMPLE);
+                            gameOverFlow.Call("set_StateValue", app.ropeway.gamemastering.GameOverFlow.State.READY_TO_INITIALIZE_SIMPLE);
                             LogInfo("GameState: GameOverFlow state forced to INITIALIZE_SIMPLE");
                         }
                         else if (gameOverType?.FindMethod("setStateValue") != null)
                         {
-                            ((UnifiedObject)gameOverFlow).Call("setStateValue", app.ropeway.gamemastering.GameOverFlow.State.READY_TO_INITIALIZE_SIMPLE);
+                            gameOverFlow.Call("setStateValue", app.ropeway.gamemastering.GameOverFlow.State.READY_TO_INITIALIZE_SIMPLE);
                             LogInfo("GameState: GameOverFlow state forced to INITIALIZE_SIMPLE");
                         }
 
                         // update is called once, right after the state is forced.
                         if (gameOverType?.FindMethod("update") != null)
-                            ((UnifiedObject)gameOverFlow).Call("update");
+                            gameOverFlow.Call("update");
                     }
                 }
 
@@ -877,17 +877,17 @@ namespace RE2DotNet_CC
                     // The direct manager methods are tried in order, and the first one found wins.
                     if (flowType.FindMethod("goGameOverSimple") != null)
                     {
-                        ((UnifiedObject)flowManager).Call("goGameOverSimple");
+                        flowManager.Call("goGameOverSimple");
                         configured = true;
                     }
                     else if (flowType.FindMethod("goGameOverWhite") != null)
                     {
-                        ((UnifiedObject)flowManager).Call("goGameOverWhite");
+                        flowManager.Call("goGameOverWhite");
                         configured = true;
                     }
                     else if (flowType.FindMethod("goGameOver") != null)
                     {
-                        ((UnifiedObject)flowManager).Call("goGameOver");
+                        flowManager.Call("goGameOver");
                         configured = true;
                     }
                 }
@@ -895,7 +895,7 @@ namespace RE2DotNet_CC
                 // IsInGameOver is only logged. It does not change the returned value.
                 if (configured && flowType.FindMethod("get_IsInGameOver") != null)
                 {
-                    var inGameOver = ((UnifiedObject)flowManager).Call("get_IsInGameOver");
+                    var inGameOver = flowManager.Call("get_IsInGameOver");
                     var inGameOverBool = inGameOver != null && Convert.ToBoolean(inGameOver);
                     LogInfo($"GameState: GameOver triggered - IsInGameOver={inGameOverBool}");
                 }
@@ -922,12 +922,12 @@ namespace RE2DotNet_CC
 
                 if (conditionObj != null)
                 {
-                    var conditionType = ((UnifiedObject)conditionObj).GetTypeDefinition();
+                    var conditionType = conditionObj.GetTypeDefinition();
                     if (conditionType?.FindMethod("set_IsPoison") != null)
-                        ((UnifiedObject)conditionObj).Call("set_IsPoison", true);
+                        conditionObj.Call("set_IsPoison", true);
 
                     if (conditionType?.FindMethod("updatePoisonDamage") != null)
-                        ((UnifiedObject)conditionObj).Call("updatePoisonDamage");
+                        conditionObj.Call("updatePoisonDamage");
                 }
 
                 hitPointObj.Call("addDamage", 1);
@@ -935,7 +935,7 @@ namespace RE2DotNet_CC
                 if (IsHitPointDead(hitPointObj))
                     return true;
 
-                var hp = ((UnifiedObject)hitPointObj).Call("get_CurrentHitPoint");
+                var hp = hitPointObj.Call("get_CurrentHitPoint");
                 // Health at or below zero without the dead flag falls back to TryForceDead.
                 if (hp != null && Convert.ToInt32(hp) <= 0 && TryForceDead(hitPointObj))
                     return true;
@@ -954,7 +954,7 @@ namespace RE2DotNet_CC
         /// </summary>
         private static bool IsHitPointDead(ManagedObject hitPointObj)
         {
-            var deadVal = ((UnifiedObject)hitPointObj).Call("get_IsDead");
+            var deadVal = hitPointObj.Call("get_IsDead");
             return deadVal != null && Convert.ToBoolean(deadVal);
         }
 
@@ -969,7 +969,7 @@ namespace RE2DotNet_CC
                 if (IsHitPointDead(hitPointObj))
                     return true;
 
-                var conditionDead = conditionObj != null ? ((UnifiedObject)conditionObj).Call("get_IsDead") : null;
+                var conditionDead = conditionObj != null ? conditionObj.Call("get_IsDead") : null;
                 return conditionDead != null && Convert.ToBoolean(conditionDead);
             }
             catch
@@ -986,12 +986,12 @@ namespace RE2DotNet_CC
         {
             try
             {
-                var type = ((UnifiedObject)hitPointObj).GetTypeDefinition();
+                var type = hitPointObj.GetTypeDefinition();
                 if (type?.FindMethod("checkDead") != null)
-                    ((UnifiedObject)hitPointObj).Call("checkDead", 999999);
+                    hitPointObj.Call("checkDead", 999999);
 
                 if (type?.FindMethod("dead") != null)
-                    ((UnifiedObject)hitPointObj).Call("dead");
+                    hitPointObj.Call("dead");
 
                 return IsHitPointDead(hitPointObj);
             }
