@@ -115,10 +115,10 @@ namespace RE2DotNet_CC
                                     ManagedObject scaleManagedObj = managedObjValue as ManagedObject;
                                     if (scaleManagedObj != null)
                                     {
-                                        var scaleX2 = scaleManagedObj.Call("get_X") ?? scaleManagedObj.Call("get_x");
-                                        if (scaleX2 != null)
+                                        var scaleX = scaleManagedObj.Call("get_X") ?? scaleManagedObj.Call("get_x");
+                                        if (scaleX != null)
                                         {
-                                            _originalScale = Convert.ToSingle(scaleX2);
+                                            _originalScale = Convert.ToSingle(scaleX);
                                             LogInfo($"GameState: Got original scale from ValueType: {_originalScale}");
                                         }
                                     }
@@ -179,20 +179,16 @@ namespace RE2DotNet_CC
                             // So it can work with both Camera refs and GameObject refs
                             try
                             {
-                                var cameraManaged = cameraObj as ManagedObject;
-                                if (cameraManaged != null)
+                                // The ownerGameObject field is read first and get_GameObject
+                                // is only called if the field is null, so the lookup works for
+                                // both a camera component and an object that exposes the
+                                // method.
+                                cameraGameObjectRaw = cameraObj.GetField("ownerGameObject");
+                                
+                                if (cameraGameObjectRaw == null)
                                 {
-                                    // The ownerGameObject field is read first and get_GameObject
-                                    // is only called if the field is null, so the lookup works for
-                                    // both a camera component and an object that exposes the
-                                    // method.
-                                    cameraGameObjectRaw = cameraManaged.GetField("ownerGameObject");
-                                    
-                                    if (cameraGameObjectRaw == null)
-                                    {
-                                        // Try calling get_GameObject() as a method
-                                        cameraGameObjectRaw = cameraManaged.Call("get_GameObject");
-                                    }
+                                    // Try calling get_GameObject() as a method
+                                    cameraGameObjectRaw = cameraObj.Call("get_GameObject");
                                 }
                                 
                                 if (cameraGameObjectRaw == null)
@@ -275,7 +271,7 @@ namespace RE2DotNet_CC
                                             try
                                             {
                                                 LogInfo($"GameState: Attempting to get position from joint...");
-                                                // Try to get Joint from transform: Get_Joints() - correct method name
+                                                // Try to get the joints from the transform via get_Joints()
                                                 var joints = cameraTransform.Call("get_Joints");
                                                 if (joints != null)
                                                 {
@@ -295,7 +291,7 @@ namespace RE2DotNet_CC
                                                             if (jointObj == null)
                                                             {
                                                                 // Try accessing as array element via method
-                                                                var jointsArray = joints as System.Collections.IEnumerable;
+                                                                var jointsArray = joints as IEnumerable;
                                                                 if (jointsArray != null)
                                                                 {
                                                                     foreach (var jointItem in jointsArray)
@@ -598,11 +594,7 @@ namespace RE2DotNet_CC
             {
                 wasPaused = true;
                 
-                if (!_scalePausedForLadder)
-                {
-                    _scalePausedForLadder = true;
-                    // Don't log every frame, only on state change
-                }
+                _scalePausedForLadder = true;
                 
                 // Restore original scale temporarily (keep the effect but don't modify while climbing)
                 if (_originalScale.HasValue)
@@ -788,20 +780,14 @@ namespace RE2DotNet_CC
             try
             {
                 // Get first child
-                var children = transformObj.Call("get_Child");
-                if (children == null)
+                var firstChild = transformObj.Call("get_Child");
+                if (firstChild == null)
                 {
                     return; // No children
                 }
                 
-                ManagedObject child = children as ManagedObject;
-                if (child == null)
-                {
-                    return;
-                }
-                
                 // Iterate through all children at this level
-                ManagedObject currentChild = child;
+                ManagedObject currentChild = firstChild as ManagedObject;
                 while (currentChild != null)
                 {
                     ApplyScaleToTransform(currentChild);
