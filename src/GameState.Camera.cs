@@ -71,25 +71,25 @@ namespace RE2DotNet_CC
                             }
                             if (camTransform != null)
                             {
-                                object? cp = camTransform.Call("get_Position");
-                                if (cp != null)
+                                object? cameraPos = camTransform.Call("get_Position");
+                                if (cameraPos != null)
                                 {
-                                    REFrameworkNET.ValueType? cv = cp as REFrameworkNET.ValueType;
-                                    if (cv != null)
+                                    REFrameworkNET.ValueType? cameraPosValue = cameraPos as REFrameworkNET.ValueType;
+                                    if (cameraPosValue != null)
                                     {
-                                        object? y = cv.Call("get_Item", 1);
+                                        object? y = cameraPosValue.Call("get_Item", 1);
                                         if (y != null)
                                         {
-                                            _originalCameraY = (float?)Convert.ToSingle(y);
+                                            _originalCameraY = Convert.ToSingle(y);
                                         }
                                         else
                                         {
                                             try
                                             {
-                                                via.vec3? cp2 = cv as via.vec3;
-                                                if (cp2 != null)
+                                                via.vec3? cameraVec = cameraPosValue as via.vec3;
+                                                if (cameraVec != null)
                                                 {
-                                                    _originalCameraY = (float?)cp2.y;
+                                                    _originalCameraY = cameraVec.y;
                                                 }
                                             }
                                             catch { }
@@ -270,10 +270,10 @@ namespace RE2DotNet_CC
                     }
                     else
                     {
-                        ManagedObject? cameraManagedObject = cameraPosObj as ManagedObject;
-                        if (cameraManagedObject != null)
+                        ManagedObject? cameraPosManaged = cameraPosObj as ManagedObject;
+                        if (cameraPosManaged != null)
                         {
-                            object? yVal = cameraManagedObject.Call("get_y") ?? cameraManagedObject.Call("get_Y");
+                            object? yVal = cameraPosManaged.Call("get_y") ?? cameraPosManaged.Call("get_Y");
                             if (yVal != null)
                             {
                                 camY = Convert.ToSingle(yVal);
@@ -284,20 +284,20 @@ namespace RE2DotNet_CC
                 catch { }
 
                 // Camera pull: baseline plus a part that grows as the player shrinks
-                float scaleDiff = 1.0f - (float)_targetScale;
-                float baseScale = 0.4f;
-                float scaledKeep = scaleDiff * 0.7f;
-                float scalePullNormal = baseScale + scaledKeep;
+                float scaleDiff = 1.0f - _targetScale;
+                float basePull = 0.4f;
+                float shrinkPull = scaleDiff * 0.7f;
+                float scalePullNormal = basePull + shrinkPull;
 
                 // While aiming, blend toward a much smaller pull
                 bool isAiming = IsPlayerAiming();
                 const float aimPreserveFactor = 0.2f;
-                float aimChange = Math.Min(scalePullNormal * aimPreserveFactor, 0.08f);
+                float aimPull = Math.Min(scalePullNormal * aimPreserveFactor, 0.08f);
 
                 float targetBlend = isAiming ? 1.0f : 0.0f;
                 _aimBlend += (targetBlend - _aimBlend) * 0.05f;
 
-                float scalePull = scalePullNormal * (1.0f - _aimBlend) + aimChange * _aimBlend;
+                float scalePull = scalePullNormal * (1.0f - _aimBlend) + aimPull * _aimBlend;
 
                 float newCameraY = camY - scalePull;
 
@@ -336,21 +336,21 @@ namespace RE2DotNet_CC
                         {
                             try
                             {
-                                System.Reflection.PropertyInfo? axProp = cameraValueType.GetType().GetProperty("x", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
-                                if (axProp != null && camX == 0f) camX = Convert.ToSingle(axProp.GetValue(cameraValueType));
-                                System.Reflection.PropertyInfo? azProp = cameraValueType.GetType().GetProperty("z", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
-                                if (azProp != null && camZ == 0f) camZ = Convert.ToSingle(azProp.GetValue(cameraValueType));
+                                System.Reflection.PropertyInfo? xProp = cameraValueType.GetType().GetProperty("x", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
+                                if (xProp != null && camX == 0f) camX = Convert.ToSingle(xProp.GetValue(cameraValueType));
+                                System.Reflection.PropertyInfo? zProp = cameraValueType.GetType().GetProperty("z", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
+                                if (zProp != null && camZ == 0f) camZ = Convert.ToSingle(zProp.GetValue(cameraValueType));
                             }
                             catch { }
                         }
                     }
                     else
                     {
-                        ManagedObject? cameraManagedObj2 = cameraPosObj as ManagedObject;
-                        if (cameraManagedObj2 != null && (camX == 0f || camZ == 0f))
+                        ManagedObject? cameraPosManaged = cameraPosObj as ManagedObject;
+                        if (cameraPosManaged != null && (camX == 0f || camZ == 0f))
                         {
-                            object? xVal = cameraManagedObj2.Call("get_x") ?? cameraManagedObj2.Call("get_X");
-                            object? zVal = cameraManagedObj2.Call("get_z") ?? cameraManagedObj2.Call("get_Z");
+                            object? xVal = cameraPosManaged.Call("get_x") ?? cameraPosManaged.Call("get_X");
+                            object? zVal = cameraPosManaged.Call("get_z") ?? cameraPosManaged.Call("get_Z");
                             if (xVal != null) camX = Convert.ToSingle(xVal);
                             if (zVal != null) camZ = Convert.ToSingle(zVal);
                         }
@@ -512,10 +512,7 @@ namespace RE2DotNet_CC
                 }
                 catch { }
 
-                if (!_cameraHeightAdjustmentLogged)
-                {
-                    _cameraHeightAdjustmentLogged = true;
-                }
+                _cameraHeightAdjustmentLogged = true;
             }
             catch (Exception ex)
             {
@@ -926,8 +923,8 @@ namespace RE2DotNet_CC
                     }
                 }
 
-                // Case 3: Just check if it happens to be a ManagedObject
-                return invokeRet as ManagedObject;
+                // Case 3: Nothing usable
+                return null;
             }
             catch (Exception ex)
             {
@@ -959,17 +956,10 @@ namespace RE2DotNet_CC
             try
             {
                 // Get current speed
-                ManagedObject? playerManagerObj = REFrameworkNET.API.GetManagedSingleton("app.ropeway.PlayerManager");
-                if (playerManagerObj == null)
-                {
-                    LogError("GameState: Cannot get PlayerManager for speed effect");
-                    return false;
-                }
-
-                ManagedObject? playerManager = playerManagerObj as ManagedObject;
+                ManagedObject? playerManager = REFrameworkNET.API.GetManagedSingleton("app.ropeway.PlayerManager");
                 if (playerManager == null)
                 {
-                    LogError("GameState: PlayerManager is not a ManagedObject");
+                    LogError("GameState: Cannot get PlayerManager for speed effect");
                     return false;
                 }
 
