@@ -134,13 +134,7 @@ namespace RE2DotNet_CC
                     return;
                 }
 
-                var playerManagerObj = playerManager as ManagedObject;
-                if (playerManagerObj == null)
-                {
-                    return;
-                }
-
-                var playerCondition = playerManagerObj.Call("get_CurrentPlayerCondition");
+                var playerCondition = playerManager.Call("get_CurrentPlayerCondition");
                 if (playerCondition == null)
                 {
                     return;
@@ -272,13 +266,7 @@ namespace RE2DotNet_CC
                     return false;
                 }
 
-                var playerManagerObj = playerManager as ManagedObject;
-                if (playerManagerObj == null)
-                {
-                    return false;
-                }
-
-                var playerCondition = playerManagerObj.Call("get_CurrentPlayerCondition");
+                var playerCondition = playerManager.Call("get_CurrentPlayerCondition");
                 if (playerCondition == null)
                 {
                     return false;
@@ -348,10 +336,10 @@ namespace RE2DotNet_CC
                     }
                 }
 
-                var playerManagerType = playerManagerObj.GetTypeDefinition();
+                var playerManagerType = playerManager.GetTypeDefinition();
                 if (playerManagerType?.FindMethod("get_IsJacked") != null)
                 {
-                    var result = playerManagerObj.Call("get_IsJacked");
+                    var result = playerManager.Call("get_IsJacked");
                     if (result != null && Convert.ToBoolean(result))
                     {
                         return true;
@@ -471,7 +459,7 @@ namespace RE2DotNet_CC
 
             try
             {
-                if (!(_currentPlayerCondition is ManagedObject playerCondition))
+                if (_currentPlayerCondition is not ManagedObject playerCondition)
                 {
                     return false;
                 }
@@ -584,13 +572,7 @@ namespace RE2DotNet_CC
                     return;
                 }
 
-                var playerManagerObj = playerManager as ManagedObject;
-                if (playerManagerObj == null)
-                {
-                    return;
-                }
-
-                var playerCondition = playerManagerObj.Call("get_CurrentPlayerCondition");
+                var playerCondition = playerManager.Call("get_CurrentPlayerCondition");
                 if (playerCondition == null)
                 {
                     return;
@@ -654,13 +636,7 @@ namespace RE2DotNet_CC
                     return null;
                 }
 
-                var playerManagerObj = playerManager as ManagedObject;
-                if (playerManagerObj == null)
-                {
-                    return null;
-                }
-
-                var playerCondition = playerManagerObj.Call("get_CurrentPlayerCondition");
+                var playerCondition = playerManager.Call("get_CurrentPlayerCondition");
                 if (playerCondition == null)
                 {
                     return null;
@@ -976,25 +952,25 @@ namespace RE2DotNet_CC
                     return false;
                 }
 
-                var slot2 = GetSlotAtIndex(slots, slotIndex);
-                if (slot2 == null)
+                var emptySlot = GetSlotAtIndex(slots, slotIndex);
+                if (emptySlot == null)
                 {
                     LogError($"GameState: Could not get slot at index {slotIndex}");
                     return false;
                 }
 
                 // Check if slot was blank before we set it
-                var wasBlankBefore = slot2.Call("get_IsBlank");
+                var wasBlankBefore = emptySlot.Call("get_IsBlank");
                 bool slotWasBlankBefore = wasBlankBefore != null && Convert.ToBoolean(wasBlankBefore);
                 LogInfo($"GameState: Slot {slotIndex} isBlank before: {slotWasBlankBefore}");
 
-                slot2.Call("set_ItemID", itemId);
-                slot2.Call("set_Number", amount);
+                emptySlot.Call("set_ItemID", itemId);
+                emptySlot.Call("set_Number", amount);
 
                 // Verify the slot was set correctly
-                var verifyItemId = slot2.Call("get_ItemID");
-                var verifyNumber = slot2.Call("get_Number");
-                var verifyIsBlank = slot2.Call("get_IsBlank");
+                var verifyItemId = emptySlot.Call("get_ItemID");
+                var verifyNumber = emptySlot.Call("get_Number");
+                var verifyIsBlank = emptySlot.Call("get_IsBlank");
                 
                 // -1 marks a value that could not be read back.
                 int verifyItemIdValue = verifyItemId != null ? Convert.ToInt32(verifyItemId) : -1;
