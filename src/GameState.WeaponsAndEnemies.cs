@@ -29,10 +29,6 @@ namespace RE2DotNet_CC
                     return false;
                 }
 
-                var invMan = inventoryManager;
-                if (invMan == null)
-                    return false;
-
                 var inv = GetInventory();
                 if (inv != null)
                 {
@@ -80,16 +76,16 @@ namespace RE2DotNet_CC
                 // Weapon keys with no ammo mapping fall back to item id 1, so the add call always
                 // gets a bullet id.
                 int ammoItemId = GetDefaultAmmoItemIdForWeapon(weaponKey) ?? 1;
-                int bulletId = ResolveBulletId(invMan, ammoItemId);
+                int bulletId = ResolveBulletId(inventoryManager, ammoItemId);
 
                 // Grenade and flash launchers get a load of 1 whatever ammoAmount asks for.
                 if (weaponKey == "grenade" || weaponKey == "flash")
                 {
-                    invMan.Call("addAndEquipMainWeapon", weaponId, 1, bulletId);
+                    inventoryManager.Call("addAndEquipMainWeapon", weaponId, 1, bulletId);
                 }
                 else
                 {
-                    invMan.Call("addAndEquipMainWeapon", weaponId, ammoAmount, bulletId);
+                    inventoryManager.Call("addAndEquipMainWeapon", weaponId, ammoAmount, bulletId);
                 }
 
                 // The bullet type is set on the new slot after the add, because the slot only
@@ -204,7 +200,7 @@ namespace RE2DotNet_CC
                     if (typeDef == null)
                         return;
 
-                    var methodNames = new System.Collections.Generic.List<string>();
+                    var methodNames = new List<string>();
                     foreach (var method in typeDef.Methods)
                     {
                         var name = method.Name;
@@ -240,7 +236,6 @@ namespace RE2DotNet_CC
             {
                 case "matilda":
                 case "jmb":
-                    return TryGetAmmoItemId("handgun");
                 case "sls60":
                     return TryGetAmmoItemId("handgun");
                 case "m19":
@@ -307,11 +302,11 @@ namespace RE2DotNet_CC
         /// method name in turn. The first non-null result wins. If no method exists, none returns a
         /// value, or a call throws, the item id itself is returned.
         /// </summary>
-        private int ResolveBulletId(ManagedObject itemManObj, int ammoItemId)
+        private int ResolveBulletId(ManagedObject inventoryManager, int ammoItemId)
         {
             try
             {
-                var typeDef = itemManObj.GetTypeDefinition();
+                var typeDef = inventoryManager.GetTypeDefinition();
                 if (typeDef == null)
                     return ammoItemId;
 
@@ -335,7 +330,7 @@ namespace RE2DotNet_CC
                     if (typeDef.FindMethod(methodName) == null)
                         continue;
 
-                    var result = itemManObj.Call(methodName, ammoItemId);
+                    var result = inventoryManager.Call(methodName, ammoItemId);
                     if (result != null)
                         return Convert.ToInt32(result);
                 }
@@ -545,7 +540,7 @@ namespace RE2DotNet_CC
 
             // Counts are summed per ammo item id across all stacks. For example, two stacks of 10
             // and 5 give a total of 15.
-            var availableAmmo = new System.Collections.Generic.Dictionary<int, int>();
+            var availableAmmo = new Dictionary<int, int>();
             foreach (var (slot, itemId, count) in GetInventoryItems())
             {
                 if (!ItemData.AmmoItems.ContainsValue(itemId))
@@ -605,10 +600,9 @@ namespace RE2DotNet_CC
         {
             itemId = -1;
 
-            var healingItems = GetInventoryItems();
             var availableItems = new List<int>();
 
-            foreach (var (_, invItemId, count) in healingItems)
+            foreach (var (_, invItemId, count) in GetInventoryItems())
             {
                 if (!ItemData.HealingItems.ContainsValue(invItemId))
                     continue;
@@ -785,13 +779,9 @@ namespace RE2DotNet_CC
                 if (enemyManager == null)
                     return null;
 
-                var enemyMan = enemyManager;
-                if (enemyMan == null)
-                    return null;
-
                 // Reads the compiler-generated backing fields of the list property, and mSize as
                 // the element count.
-                var activeEnemyListObj = enemyMan.GetField("<ActiveEnemyList>k__BackingField");
+                var activeEnemyListObj = enemyManager.GetField("<ActiveEnemyList>k__BackingField");
                 if (activeEnemyListObj == null)
                     return null;
 
@@ -809,7 +799,7 @@ namespace RE2DotNet_CC
                 if (mSize <= 0)
                     return null;
 
-                var enemies = new System.Collections.Generic.List<object>();
+                var enemies = new List<object>();
                 for (int i = 0; i < mSize; i++)
                 {
                     try
@@ -868,7 +858,7 @@ namespace RE2DotNet_CC
                     if (hitPointTypeDef?.FindMethod("resetHitPoint") != null)
                     {
                         hitPointObj.Call("resetHitPoint", hitPointValue);
-                        if (hitPointTypeDef?.FindMethod("get_CurrentHitPoint") != null)
+                        if (hitPointTypeDef.FindMethod("get_CurrentHitPoint") != null)
                         {
                             var currentHPObj = hitPointObj.Call("get_CurrentHitPoint");
                             if (currentHPObj != null && Convert.ToInt32(currentHPObj) <= hitPointValue)
@@ -956,7 +946,7 @@ namespace RE2DotNet_CC
 
                         if (currentHP >= oneQuarter * 0.5f)
                         {
-                            float targetHP = currentHP;
+                            float targetHP;
                             if (currentHP <= oneQuarter)
                             {
                                 targetHP = 1;
@@ -1031,7 +1021,7 @@ namespace RE2DotNet_CC
                         // is skipped, 800 becomes 1000, and 400 becomes 650.
                         if (currentHP <= defaultHP - (oneQuarter * 0.5f))
                         {
-                            float targetHP = currentHP;
+                            float targetHP;
                             if (currentHP + oneQuarter > defaultHP)
                             {
                                 targetHP = defaultHP;
