@@ -98,9 +98,9 @@ namespace RE2DotNet_CC
                 {
                     // Only a ManagedObject supports getComponent. Any other object is tracked with
                     // no controller.
-                    if (gameObject is REFrameworkNET.ManagedObject goObj)
+                    if (gameObject is ManagedObject goObj)
                     {
-                        var tdb = REFrameworkNET.API.GetTDB();
+                        var tdb = API.GetTDB();
                         if (tdb != null)
                         {
                             var enemyControllerType = tdb.FindType("app.ropeway.EnemyController");
@@ -255,8 +255,8 @@ namespace RE2DotNet_CC
                 if (activeListObj == null)
                 {
                     var emType = enemyManagerObj.GetTypeDefinition();
-                    var getThatMethod = emType?.FindMethod("get_ActiveEnemyList");
-                    if (getThatMethod != null)
+                    var getActiveEnemyListMethod = emType?.FindMethod("get_ActiveEnemyList");
+                    if (getActiveEnemyListMethod != null)
                     {
                         // Passes an explicit empty argument array, unlike the parameterless Call
                         // used in TryGetActiveEnemyList.
@@ -685,13 +685,7 @@ namespace RE2DotNet_CC
 
             try
             {
-                var playerManagerObj = REFrameworkNET.API.GetManagedSingleton("app.ropeway.PlayerManager");
-                ManagedObject? playerManager = null;
-                if (playerManagerObj != null)
-                {
-                    playerManager = playerManagerObj;
-                }
-
+                var playerManager = API.GetManagedSingleton("app.ropeway.PlayerManager");
                 if (playerManager == null) return false;
 
                 var currentPlayer = playerManager.Call("get_CurrentPlayer") as ManagedObject;
@@ -730,13 +724,7 @@ namespace RE2DotNet_CC
 
             try
             {
-                var cameraManagerObj = REFrameworkNET.API.GetManagedSingleton("app.ropeway.CameraManager");
-                ManagedObject? cameraManager = null;
-                if (cameraManagerObj != null)
-                {
-                    cameraManager = cameraManagerObj;
-                }
-
+                var cameraManager = API.GetManagedSingleton("app.ropeway.CameraManager");
                 if (cameraManager == null) return false;
 
                 // Falls back to get_MainCamera only when get_CurrentCamera returns null.
@@ -777,7 +765,7 @@ namespace RE2DotNet_CC
             try
             {
                 var enemyManagerObj = API.GetManagedSingleton("app.ropeway.EnemyManager");
-                var emType = enemyManagerObj != null ? enemyManagerObj.GetTypeDefinition() : null;
+                var emType = enemyManagerObj?.GetTypeDefinition();
                 if (enemyManagerObj != null && enemy.EnemyController != null)
                 {
                     var unregisterMethod = emType?.FindMethod("unregisterController");
@@ -798,8 +786,8 @@ namespace RE2DotNet_CC
                 {
                     // The static destroy(via.GameObject) is preferred. The instance destroy is
                     // used only when the static overload cannot be found.
-                    var tdb = API.GetTDB()?.FindType("via.GameObject");
-                    var destroyStatic = tdb?.FindMethod("destroy(via.GameObject)");
+                    var gameObjectType = API.GetTDB()?.FindType("via.GameObject");
+                    var destroyStatic = gameObjectType?.FindMethod("destroy(via.GameObject)");
                     if (destroyStatic != null)
                     {
                         destroyStatic.Invoke(null, new object[] { enemy.GameObject });
@@ -1104,8 +1092,7 @@ namespace RE2DotNet_CC
 
             try
             {
-                var enemyManagerObj = REFrameworkNET.API.GetManagedSingleton("app.ropeway.EnemyManager");
-                ManagedObject? enemyManager = enemyManagerObj;
+                var enemyManager = API.GetManagedSingleton("app.ropeway.EnemyManager");
                 if (enemyManager == null)
                 {
                     return null;
@@ -1116,8 +1103,8 @@ namespace RE2DotNet_CC
                     return fieldList;
                 }
 
-                var getThatMethod = enemyManager.GetTypeDefinition()?.FindMethod("get_ActiveEnemyList");
-                if (getThatMethod != null)
+                var getActiveEnemyListMethod = enemyManager.GetTypeDefinition()?.FindMethod("get_ActiveEnemyList");
+                if (getActiveEnemyListMethod != null)
                 {
                     return enemyManager.Call("get_ActiveEnemyList") as ManagedObject;
                 }
