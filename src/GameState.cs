@@ -302,8 +302,7 @@ namespace RE2DotNet_CC
             var results = new List<UnifiedObject>();
             // With a max depth of 6, children are visited at up to 7 levels. Each level yields a
             // child before its descendants, so the order is depth-first and parent-first.
-            var entries = EnumerateFolderEntries(folder, 6);
-            foreach (var entry in entries)
+            foreach (var entry in EnumerateFolderEntries(folder, 6))
             {
                 var resolved = TryResolveGameObjectFromUnknown(entry);
                 if (resolved != null)
@@ -921,7 +920,7 @@ namespace RE2DotNet_CC
                 // The parameter is applied before CurrentParam is set; when set_CurrentParam is
                 // missing, only the apply step runs.
                 customLayer.Call("applyPostEffectParam", selected);
-                if (customLayerType?.FindMethod("set_CurrentParam") != null)
+                if (customLayerType.FindMethod("set_CurrentParam") != null)
                 {
                     customLayer.Call("set_CurrentParam", selected);
                 }
@@ -967,15 +966,9 @@ namespace RE2DotNet_CC
                 return null;
             }
 
-            // Both prefix branches rebuild the string with a capitalised "Ac", so "ac12" and
-            // "AC12" both become "Ac12". The second branch can never match, because the first
-            // already ignores case.
+            // The prefix test ignores case and rebuilds the string with a capitalised "Ac", so
+            // "ac12" and "AC12" both become "Ac12".
             if (trimmed.StartsWith("Ac", StringComparison.OrdinalIgnoreCase))
-            {
-                return "Ac" + trimmed[2..];
-            }
-
-            if (trimmed.StartsWith("ac", StringComparison.OrdinalIgnoreCase))
             {
                 return "Ac" + trimmed[2..];
             }
@@ -1001,8 +994,7 @@ namespace RE2DotNet_CC
 
                 // The HeadJoint is read through its compiler-generated auto-property backing
                 // field.
-                var headJointObj = condition.GetField("<HeadJoint>k__BackingField");
-                var headJoint = headJointObj as ManagedObject;
+                var headJoint = condition.GetField("<HeadJoint>k__BackingField") as ManagedObject;
                 var owner = headJoint?.Call("get_Owner") as ManagedObject;
                 ManagedObject? gameObj = null;
 
@@ -1371,40 +1363,36 @@ namespace RE2DotNet_CC
                 // Each GUI getter below is called without first checking the method exists, so a
                 // missing one throws and the remaining GUI checks are skipped while the result is
                 // still set to ready.
-                var guiMasterObj = API.GetManagedSingleton("app.ropeway.gui.GUIMaster");
-                if (guiMasterObj != null)
+                var guiMaster = API.GetManagedSingleton("app.ropeway.gui.GUIMaster");
+                if (guiMaster != null)
                 {
-                    var guiMaster = guiMasterObj as ManagedObject;
-                    if (guiMaster != null)
+                    // Check if inventory/map/menu is open
+                    object? getterCheck = guiMaster.Call("get_IsOpenInventory");
+                    if (getterCheck != null && Convert.ToBoolean(getterCheck))
                     {
-                        // Check if inventory/map/menu is open
-                        object? getterCheck = guiMaster.Call("get_IsOpenInventory");
-                        if (getterCheck != null && Convert.ToBoolean(getterCheck))
-                        {
-                            _isGameReady = false;
-                            return;
-                        }
+                        _isGameReady = false;
+                        return;
+                    }
 
-                        getterCheck = guiMaster.Call("get_IsOpenMap");
-                        if (getterCheck != null && Convert.ToBoolean(getterCheck))
-                        {
-                            _isGameReady = false;
-                            return;
-                        }
+                    getterCheck = guiMaster.Call("get_IsOpenMap");
+                    if (getterCheck != null && Convert.ToBoolean(getterCheck))
+                    {
+                        _isGameReady = false;
+                        return;
+                    }
 
-                        getterCheck = guiMaster.Call("get_IsOpenPause");
-                        if (getterCheck != null && Convert.ToBoolean(getterCheck))
-                        {
-                            _isGameReady = false;
-                            return;
-                        }
+                    getterCheck = guiMaster.Call("get_IsOpenPause");
+                    if (getterCheck != null && Convert.ToBoolean(getterCheck))
+                    {
+                        _isGameReady = false;
+                        return;
+                    }
 
-                        getterCheck = guiMaster.Call("get_IsOpenPauseForEvent");
-                        if (getterCheck != null && Convert.ToBoolean(getterCheck))
-                        {
-                            _isGameReady = false;
-                            return;
-                        }
+                    getterCheck = guiMaster.Call("get_IsOpenPauseForEvent");
+                    if (getterCheck != null && Convert.ToBoolean(getterCheck))
+                    {
+                        _isGameReady = false;
+                        return;
                     }
                 }
             }
