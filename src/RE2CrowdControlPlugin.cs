@@ -29,7 +29,7 @@ namespace RE2DotNet_CC
         /// </summary>
         private static readonly SemaphoreSlim _requestGate = new(20, 20);
 
-        private static Dictionary<string, Effects.IEffect> _effects = new Dictionary<string, Effects.IEffect>();
+        private static Dictionary<string, IEffect> _effects = new Dictionary<string, IEffect>();
         private static bool _isInitialized = false;
         private static DateTime _lastUpdateTime = DateTime.Now;
         private static bool _wasPaused = false;
@@ -178,7 +178,7 @@ namespace RE2DotNet_CC
                     _gameState.ApplyFOV();
                 }
                 
-                // Apply smooth camera height for scale effect (only for wide camera, not giant)
+                // Apply smooth camera height for scale effect (tiny only, not giant)
                 if (_gameState.IsScaleActive && !_gameState.IsGiant)
                 {
                     _gameState.ApplyCameraHeight();
@@ -269,7 +269,7 @@ namespace RE2DotNet_CC
                     return null;
 
                 // call via.math.worldPos2ScreenPos(worldPos, view, projection, size)
-                if (projection is null || view is null || size is null)
+                if (projection is null || view is null)
                     return null;
 
                 var mathType = API.GetTDB()?.FindType("via.math");
@@ -284,16 +284,13 @@ namespace RE2DotNet_CC
 
                 var invokeRet = method.Invoke(null, new object[] { vec, view, projection, size });
                 var extracted = ExtractFromInvokeRet(invokeRet);
-                if (extracted is null) return null;
-                var caseRetRes = extracted as REFrameworkNET.ValueType;
-                if (caseRetRes is null) return null;
+                var screenPos = extracted as REFrameworkNET.ValueType;
+                if (screenPos is null) return null;
                 // The result is read by component index, where 0 is screen X and 1 is screen Y.
-                var x = caseRetRes.Call("get_Item", 0);
-                var y = caseRetRes.Call("get_Item", 1);
+                var x = screenPos.Call("get_Item", 0);
+                var y = screenPos.Call("get_Item", 1);
                 if (x is null || y is null) return null;
-                var xf = Convert.ToSingle(x);
-                var yf = Convert.ToSingle(y);
-                return new System.Numerics.Vector2(xf, yf);
+                return new System.Numerics.Vector2(Convert.ToSingle(x), Convert.ToSingle(y));
             }
             catch
             {
@@ -347,7 +344,7 @@ namespace RE2DotNet_CC
                 // Common REFramework wrapper: Pointer with .Ptr
                 var t = invokeRet.GetType();
                 // If the wrapper exposes a Ptr field (nuint or IntPtr), use it
-                var ptrField = t.GetField("Ptr", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
+                var ptrField = t.GetField("Ptr", BindingFlags.Public | BindingFlags.Instance);
                 if (ptrField != null)
                 {
                     var val = ptrField.GetValue(invokeRet);
@@ -747,7 +744,7 @@ namespace RE2DotNet_CC
                     }
                 }
 
-                // Update scale effect (Wide/Narrow/Giant/Tiny) every frame
+                // Update scale effect (Giant/Tiny) every frame
                 if (_gameState != null && _gameState.IsScaleActive)
                 {
                     // Check for pause/resume transitions
@@ -831,8 +828,8 @@ namespace RE2DotNet_CC
                 {
                     // Check for pause/resume transitions
                     bool speedIsPaused, speedWasPausedNow;
-                    // Same pattern for speed. This is the last block that can be skipped by
-                    // returning early.
+                    // Same pattern for speed. Its Stopped branch below can return early and skip
+                    // the enemy blocks.
                     var speedStillActive = _gameState.UpdateSpeed(dt, isGameReady, out speedIsPaused, out speedWasPausedNow);
                     
                     if (_connection != null)
@@ -917,7 +914,7 @@ namespace RE2DotNet_CC
                     // The return value is true while the effect is still running. When it is
                     // false, Stopped is sent below. The two paused-state outputs decide between
                     // Resumed and Paused.
-                    var wasPaused = gameState.UpdateEnemySize(dt, isGameReady, out var enemySizeIsPaused, out var wasPausedNow);
+                    var enemySizeStillActive = gameState.UpdateEnemySize(dt, isGameReady, out var enemySizeIsPaused, out var wasPausedNow);
                     
                     if (_connection != null)
                     {
@@ -960,7 +957,7 @@ namespace RE2DotNet_CC
                         
                         // Reads the ids again at this point, which must happen before the reset,
                         // so Stopped carries the request that owned the effect.
-                        if (!wasPaused)
+                        if (!enemySizeStillActive)
                         {
                             // Send stopped response when effect ends
                             var stoppedRequestId = gameState.GetEnemySizeRequestId();
@@ -988,7 +985,7 @@ namespace RE2DotNet_CC
                 {
                     // Same structure as the enemy size block. True from the update call means the
                     // effect is still running.
-                    var wasPaused = gameState.UpdateEnemySpeed(dt, isGameReady, out var enemySpeedIsPaused, out var wasPausedNow);
+                    var enemySpeedStillActive = gameState.UpdateEnemySpeed(dt, isGameReady, out var enemySpeedIsPaused, out var wasPausedNow);
                     
                     if (_connection != null)
                     {
@@ -1029,7 +1026,7 @@ namespace RE2DotNet_CC
                         
                         // Stopped is sent once, after which the stored ids are reset to 0 and
                         // null.
-                        if (!wasPaused)
+                        if (!enemySpeedStillActive)
                         {
                             // Send stopped response when effect ends
                             var stoppedRequestId = gameState.GetEnemySpeedRequestId();
@@ -1074,11 +1071,11 @@ namespace RE2DotNet_CC
                 if (currentScene is null) return false;
 
                 var tdb = API.GetTDB();
-                var loading5 = tdb?.FindType("app.ropeway.gui.Loading5secBehavior");
-                if (loading5 is not null)
+                var loading5secType = tdb?.FindType("app.ropeway.gui.Loading5secBehavior");
+                if (loading5secType is not null)
                 {
-                    var comps5 = currentScene.Call("findComponents", new object[] { loading5 });
-                    if (AnyComponent(comps5, component =>
+                    var loading5secComponents = currentScene.Call("findComponents", new object[] { loading5secType });
+                    if (AnyComponent(loading5secComponents, component =>
                     {
                         if (component is ManagedObject mo)
                         {
@@ -1094,11 +1091,11 @@ namespace RE2DotNet_CC
                     })) return true;
                 }
 
-                var loadBehavior = tdb?.FindType("app.ropeway.gui.LoadBehavior");
-                if (loadBehavior is not null)
+                var loadBehaviorType = tdb?.FindType("app.ropeway.gui.LoadBehavior");
+                if (loadBehaviorType is not null)
                 {
-                    var compsLoad = currentScene.Call("findComponents", new object[] { loadBehavior });
-                    if (AnyComponent(compsLoad, component =>
+                    var loadBehaviorComponents = currentScene.Call("findComponents", new object[] { loadBehaviorType });
+                    if (AnyComponent(loadBehaviorComponents, component =>
                     {
                         if (component is not ManagedObject mo) return false;
                         var tdef = mo.GetTypeDefinition();
@@ -1254,7 +1251,7 @@ namespace RE2DotNet_CC
         /// <summary>
         /// The effect's Code is the key that incoming requests are matched against.
         /// </summary>
-        private static void RegisterEffect(Effects.IEffect effect)
+        private static void RegisterEffect(IEffect effect)
         {
             _effects[effect.Code] = effect;
             Logger.LogInfo($"RE2DotNet-CC: Registered effect '{effect.Code}'");
@@ -1400,13 +1397,13 @@ namespace RE2DotNet_CC
 
             // The hidden list is deduplicated without regard to case, because the code sets are
             // built case-insensitively.
-            var unique = new HashSet<string>(hide, StringComparer.OrdinalIgnoreCase);
+            var hiddenCodes = new HashSet<string>(hide, StringComparer.OrdinalIgnoreCase);
             var allEffects = _effects.Keys.ToList();
             var shownBodyId = string.IsNullOrEmpty(bodyId) ? "unknown" : bodyId;
             Logger.LogInfo($"RE2DotNet-CC: Character detected: {characterName} ({shownBodyId}) (menu uses this)");
-            Logger.LogInfo($"RE2DotNet-CC: Menu visibility update - show all, hide {unique.Count}");
+            Logger.LogInfo($"RE2DotNet-CC: Menu visibility update - show all, hide {hiddenCodes.Count}");
             _ = _connection.SendMenuVisibilityAsync(allEffects, true);
-            _ = _connection.SendMenuVisibilityAsync(unique.ToList(), false);
+            _ = _connection.SendMenuVisibilityAsync(hiddenCodes.ToList(), false);
             _lastMenuCharacter = currentCharacter;
             _lastMenuCharacterName = characterName;
         }
@@ -1605,19 +1602,19 @@ namespace RE2DotNet_CC
         /// exception, whether thrown while starting the task or while awaiting it, also becomes
         /// Retry.
         /// </summary>
-        private static async Task<int> ExecuteWithTimeoutAsync(Func<Task<int>> task, TimeSpan timeout)
+        private static async Task<int> ExecuteWithTimeoutAsync(Func<Task<int>> startEffect, TimeSpan timeout)
         {
             try
             {
                 // The delay starts before the effect is invoked, so the timeout also counts any
                 // time the effect spends running synchronously before its first await.
                 var timeoutTask = Task.Delay(timeout);
-                var resultTask = task();
+                var resultTask = startEffect();
                 
                 var completedTask = await Task.WhenAny(resultTask, timeoutTask);
                 if (completedTask == timeoutTask)
                 {
-                    Logger.LogError($"RE2DotNet-CC: Effect execution timed out");
+                    Logger.LogError("RE2DotNet-CC: Effect execution timed out");
                     return (int)EffectStatus.Retry;
                 }
                 
