@@ -70,8 +70,9 @@ public class EnemiesTests
     {
         using var h = new Harness();
         var original = Value(code);
-        var id = h.Response(code, 500).GetProperty("id").GetInt32();
-        h.HoldInMenu(id, 600);
+        // As in TimedTests: a stall can't use the effect up, and the menu outlasts its duration.
+        var id = h.Response(code, 3000).GetProperty("id").GetInt32();
+        h.HoldInMenu(id, 3200);
         Assert.NotEqual(original, Value(code));
         h.Host.Command("menu");
         h.UntilStatus(id, 8);

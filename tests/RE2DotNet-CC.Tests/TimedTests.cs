@@ -47,10 +47,12 @@ public class TimedTests
     {
         using var h = new Harness();
         var original = Value(code);
-        var started = h.Response(code, 500);
+        // Long enough that a stall of the machine before the first frame can't use the effect up;
+        // the menu then stays open longer than the whole duration.
+        var started = h.Response(code, 3000);
         var id = started.GetProperty("id").GetInt32();
         h.Frames(2);
-        h.HoldInMenu(id, 600);
+        h.HoldInMenu(id, 3200);
         Assert.NotEqual(original, Value(code));
         h.Host.Command("menu");
         h.UntilStatus(id, 8);
